@@ -119,7 +119,7 @@ namespace Rodnarok
         [UsedImplicitly]
         private static bool Prefix(Fish __instance, ref float __result)
         {
-            var figure = Bites.StruggleFigure(__instance);
+            var figure = Bites.StaminaFigure(__instance);
             // With no figure, the game's own stamina use runs; otherwise ours replaces it.
             if (figure == null)
             {

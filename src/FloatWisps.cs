@@ -136,7 +136,7 @@ namespace Rodnarok
             var offset = FloatWisp.Offset(guard.Task, Time.time);
             // Recomputed every frame from the float's current position, so the wisp follows a
             // drifting float.
-            var to = casting.transform.position + new Vector3(offset.AlongX, offset.Height, offset.AlongZ);
+            var to = casting.transform.position + new Vector3(offset.X, offset.Y, offset.Z);
             Move(wisplight, ball, guard, to, seconds);
             Shine(guard, FloatWisp.Brightness(guard.Task, Time.time - NibbleTime(casting), window));
         }

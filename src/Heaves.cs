@@ -181,7 +181,7 @@ namespace Rodnarok
 
                 if (result == Heave.Pressed.Lifts)
                 {
-                    var tip = Utils.FindChild(player.transform, "_RodTop", Utils.IterativeSearchType.FindInChildren);
+                    var tip = Utils.FindChild(player.transform, "_RodTop", Utils.IterativeSearchType.DepthFirst);
                     // Falls back to the player's position when the rod has no tip. Height is
                     // dropped so the pull is horizontal.
                     var towards = (tip != null ? tip.position : player.transform.position) - fish.transform.position;
@@ -367,7 +367,7 @@ namespace Rodnarok
             }
 
             var tip = owner != null
-                ? Utils.FindChild(owner.transform, "_RodTop", Utils.IterativeSearchType.FindInChildren)
+                ? Utils.FindChild(owner.transform, "_RodTop", Utils.IterativeSearchType.DepthFirst)
                 : null;
             // Slack counts as zero when the owner or rod tip is missing.
             var slack = tip != null ? Heave.Slack(LineLength(ff), Vector3.Distance(tip.position, ff.transform.position)) : 0f;

@@ -70,6 +70,18 @@ namespace Rodnarok
             return ff != null && Strains.TryGetValue(ff, out line) ? line.Strain : 0f;
         }
 
+        /// <returns>The character holding the float's line</returns>
+        public static Character OwnerOf(FishingFloat ff) => Owner(ff);
+
+        /// <summary>Sets the strain on the float's tracked line, as a heave during a struggle does.</summary>
+        public static void Strain(FishingFloat ff, float strain)
+        {
+            if (ff != null && Strains.TryGetValue(ff, out Line line))
+            {
+                line.Strain = strain;
+            }
+        }
+
         /// <returns>Whether the fish is paying out line, for the fish's own controller to read</returns>
         public static bool IsRunning(Fish fish)
         {

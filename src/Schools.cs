@@ -363,7 +363,7 @@ namespace Rodnarok
             cast.Hooked = true;
             MarkClaim(ff, Arrival.Claimed(true, true));
             int taken = cast.Fish.IndexOf(fish);
-            List<int> runners = School.Scatter(cast.Fish.Count, taken);
+            IReadOnlyList<int> runners = School.Scatter(cast.Fish.Count, taken);
             foreach (int index in runners)
             {
                 Fish runner = cast.Fish[index];

@@ -43,7 +43,35 @@ namespace Rodnarok
         Hidden,
         Closing,
         Struggle,
-        Rest
+        Rest,
+        Waiting
+    }
+
+    internal enum Difficulty
+    {
+        VeryEasy,
+        Easy,
+        Normal,
+        Hard,
+        VeryHard,
+        Custom
+    }
+
+    internal enum GoneWhy
+    {
+        Shot,
+        Noise,
+        Reeled,
+        ShyClose,
+        ShyShallow
+    }
+
+    internal enum SignFog
+    {
+        None,
+        Linear,
+        Exponential,
+        ExponentialSquared
     }
 
     internal enum SeatedPose

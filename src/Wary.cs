@@ -54,10 +54,12 @@ namespace Rodnarok
 
         // Whether a fish heard a noise at this distance, given
         // how far the noise carried.
-        public static bool Heard(float distance, float noise)
+        public static bool Heard(float distance, float noise) => Heard(distance, noise, Hearing);
+
+        public static bool Heard(float distance, float noise, float hearing)
         {
             // A noise that carries 20 is heard only nearer than 7.
-            return distance < (noise * Hearing);
+            return distance < (noise * hearing);
         }
 
         // Whether a frightened fish has been gone long enough to
@@ -77,10 +79,12 @@ namespace Rodnarok
         }
 
         // Whether a fish has had enough and goes for good.
-        public static bool Leaves(int fright)
+        public static bool Leaves(int fright) => Leaves(fright, FrightToLeave);
+
+        public static bool Leaves(int fright, int frightToLeave)
         {
             // That is four full starts at 2 each, or eight flinches at 1.
-            return fright >= FrightToLeave;
+            return fright >= frightToLeave;
         }
 
         // Whether a fish near a moving float should startle: only
@@ -126,10 +130,12 @@ namespace Rodnarok
 
         // Whether a fish gives up on a spot, rolled against its
         // shyness. Always a chance, never a certainty.
-        public static bool GivesUp(float shyness, double roll)
+        public static bool GivesUp(float shyness, double roll) => GivesUp(shyness, roll, MostGivingUp);
+
+        public static bool GivesUp(float shyness, double roll, double mostGivingUp)
         {
             // At shyness 1, only rolls under 0.3 give up. At shyness 0 or less, none do.
-            return roll < (Clamp01(shyness) * MostGivingUp);
+            return roll < (Clamp01(shyness) * mostGivingUp);
         }
 
         /// <summary>
