@@ -19,7 +19,7 @@ namespace Rodnarok
         private static readonly AccessTools.FieldRef<VisEquipment, int> RightItem =
             AccessTools.FieldRefAccess<VisEquipment, int>("m_currentRightItemHash");
         private static readonly Func<FishingFloat, Character> FloatOwner =
-            AccessTools.MethodDelegate<Func<FishingFloat, Character>>(AccessTools.Method(typeof(FishingFloat), "GetCharacter"));
+            AccessTools.MethodDelegate<Func<FishingFloat, Character>>(AccessTools.Method(typeof(FishingFloat), "GetOwner"));
 
         private const string ThrowClip = "Throw";
         private const string ReelClip = "ReelIn";

@@ -114,7 +114,7 @@ namespace UnityEngine
             var before = Behaviours().Where(b => b.Live).ToList();
             _active = on;
             if (on) WakeTree();
-            else foreach (var b in before) b.Message("OnDisable");
+            else foreach (var b in before) b.Send("OnDisable");
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -229,20 +229,20 @@ namespace UnityEngine
             if (!_awake)
             {
                 _awake = true;
-                Message("Awake");
+                Send("Awake");
             }
-            if (this is Behaviour b && b.enabled) Message("OnEnable");
+            if (this is Behaviour b && b.enabled) Send("OnEnable");
         }
 
         internal void Unwake()
         {
             if (Destroyed) return;
-            if (this is Behaviour { enabled: true } && gameObject.activeInHierarchy) Message("OnDisable");
-            if (_awake) Message("OnDestroy");
+            if (this is Behaviour { enabled: true } && gameObject.activeInHierarchy) Send("OnDisable");
+            if (_awake) Send("OnDestroy");
             Destroyed = true;
         }
 
-        internal void Message(string method)
+        internal void Send(string method)
         {
             var found = Host.Find(GetType(), method);
             if (found == null) return;
@@ -277,7 +277,7 @@ namespace UnityEngine
             {
                 if (_enabled == value) return;
                 _enabled = value;
-                if (gameObject != null && gameObject.activeInHierarchy) Message(value ? "OnEnable" : "OnDisable");
+                if (gameObject != null && gameObject.activeInHierarchy) Send(value ? "OnEnable" : "OnDisable");
             }
         }
 
@@ -441,7 +441,7 @@ namespace UnityEngine
             foreach (var b in Live().Where(b => !b.Started).ToList())
             {
                 b.Started = true;
-                b.Message("Start");
+                b.Send("Start");
             }
             LowLevel.PlayerLoop.Run();
             foreach (var o in Pending.ToList()) DestroyNow(o);
@@ -471,7 +471,7 @@ namespace UnityEngine
         {
             foreach (var b in Live())
             {
-                if (b.Live) b.Message(message);
+                if (b.Live) b.Send(message);
             }
         }
 
