@@ -207,9 +207,10 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
 
-        /// <summary>A value already in the file is what the entry starts with.</summary>
+        /// <summary>A value already in the file is what the entry starts with; binding a bound key again gives its entry.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
+            if (_entries.FirstOrDefault(e => e.Section == section && e.Key == key) is ConfigEntry<T> bound) return bound;
             var entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
             if (_read.TryGetValue((section, key), out var text) && entry.TryRead(text, out var value))
             {
