@@ -359,7 +359,7 @@ namespace Rodnarok
             Uncall(fish);
             // Speed and call are always given back. Only the first hook of a cast scatters the
             // school; runners flee but stay in the cast.
-            if (ff == null || !CastOf.TryGetValue(fish, out Cast cast) || cast.Hooked) return;
+            if (ff == null || !(CastOf.TryGetValue(fish, out Cast cast) || Casts.TryGetValue(ff, out cast) && cast.Called == fish) || cast.Hooked) return;
             cast.Hooked = true;
             MarkClaim(ff, Arrival.Claimed(true, true));
             int taken = cast.Fish.IndexOf(fish);
