@@ -55,6 +55,8 @@ namespace Rodnarok
             // __state carries the line from before the game's step into the Postfix of the same
             // call.
             __state = Bites.LineBefore(__instance);
+            // Before the game's step, so the hooked drain it charges is already scaled.
+            Bites.ScaleHookedDrain(__instance);
         }
 
         [UsedImplicitly]
@@ -310,6 +312,8 @@ namespace Rodnarok
         {
             // Runs after the game's own fish update every frame.
             Thrash.Step(__instance);
+            StruggleTells.Share(__instance);
+            Heaves.MoveFish(__instance);
         }
     }
 
@@ -321,6 +325,37 @@ namespace Rodnarok
         {
             // Forgotten on disable, so a disabled fish leaves no entry behind.
             Thrash.Forget(__instance);
+            StruggleTells.Forget(__instance);
+            Heaves.Forget(__instance);
+        }
+    }
+
+    // The line is drawn taut once the game has laid it out.
+    [HarmonyPatch(typeof(LineConnect), "LateUpdate")]
+    internal static class LineDrawnTaut
+    {
+        [UsedImplicitly]
+        private static void Postfix(LineConnect __instance)
+        {
+            StruggleTells.Draw(__instance);
+        }
+    }
+
+    // The rod's secondary attack with a fish on the line heaves it, in place of the attack.
+    [HarmonyPatch(typeof(Humanoid), "StartAttack")]
+    internal static class SecondaryAttackHeaves
+    {
+        [UsedImplicitly]
+        private static bool Prefix(Humanoid __instance, bool secondaryAttack)
+        {
+            if (!secondaryAttack || __instance is not Player player || player != Player.m_localPlayer
+                || !FishingFloat.GetAllInstances().Any(ff => ff != null && Lines.OwnerOf(ff) == player && ff.GetCatch() != null))
+            {
+                return true;
+            }
+
+            Heaves.Pressed(player);
+            return false;
         }
     }
 

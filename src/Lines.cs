@@ -141,6 +141,7 @@ namespace Rodnarok
 
             // A struggle is counted whole: how long it lasted, how much it ran and how
             // long the rod held it.
+            bool struggleStarts = struggling && !line.Struggling;
             if (line.Struggling && !struggling)
             {
                 TellStruggle(ff, line, "it rests");
@@ -151,6 +152,7 @@ namespace Rodnarok
             }
 
             line.Strain = Tension.Step(line.Strain, struggling, blocking, dt, line.FishSpeed, rules);
+            line.Strain = Heaves.Step(ff, fish, owner, line.Strain, struggleStarts, blocking, rules);
             // A snap returns at once: the float is destroyed, so nothing after this may touch it.
             if (Tension.Snaps(line.Strain))
             {

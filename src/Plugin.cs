@@ -62,6 +62,8 @@ namespace Rodnarok
                 CalmWaters.Forget();
                 CalmStands.Forget();
                 Lines.Clear();
+                Heaves.Clear();
+                StruggleTells.ForgetAll();
 
                 // What is tracked lives in scripts the loading world destroys.
                 SeatedRodPose.Forget();
@@ -75,6 +77,8 @@ namespace Rodnarok
                 CalmWaters.Tick();
 
                 FloatWisps.Tick();
+                StruggleTells.Tick();
+                Heaves.Tick();
 
                 ArrivalSigns.Tick();
             }

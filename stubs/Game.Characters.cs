@@ -254,6 +254,7 @@ public class Humanoid : Character
 
     public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem;
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool StartAttack(Character target, bool secondaryAttack)
     {
         var weapon = GetCurrentWeapon();

@@ -113,7 +113,8 @@ public class Fish : MonoBehaviour, IMonoUpdater
         m_inWater = Floating.GetLiquidLevel(transform.position);
         if (m_inWater < -1000f && ZoneSystem.instance != null) m_inWater = ZoneSystem.instance.m_waterLevel;
         var zdo = m_nview.GetZDO();
-        if (m_isJumping && (m_body == null || m_body.linearVelocity.y <= 0f)) m_isJumping = false;
+        m_isJumping = false;
+        if (m_body != null) m_body.linearVelocity = Vector3.zero;
         if (IsHooked())
         {
             if (!IsEscaping() && Time.time >= m_nextEscape)
@@ -161,7 +162,8 @@ public class Fish : MonoBehaviour, IMonoUpdater
         }
         var next = Vector3.MoveTowards(transform.position, to, speed * dt);
         if (m_inWater > -1000f) next.y = Mathf.Min(next.y, m_inWater - 0.1f);
-        transform.position = next;
+        if (m_body != null) m_body.linearVelocity = (next - transform.position) / dt;
+        else transform.position = next;
     }
 
     /// <summary>A new place to swim to: the float it finds and takes the bait of, or a spot round its home within its depths.</summary>
@@ -222,7 +224,6 @@ public class Fish : MonoBehaviour, IMonoUpdater
     private void Jump()
     {
         m_isJumping = true;
-        if (m_body != null) m_body.linearVelocity += Vector3.up * 6f;
         m_jumpEffects.Create(transform.position, Quaternion.identity, transform);
     }
 }
@@ -348,7 +349,7 @@ public class FishingFloat : MonoBehaviour
         if (owner.IsBlocking() && owner.HaveStamina())
         {
             TryToHook();
-            if (m_catch != null) player?.UseStamina(m_catch.GetStaminaUse() * dt);
+            if (m_catch != null) player?.UseStamina(m_catch.GetStaminaUse() * (m_catch.GetComponent<ItemDrop>()?.m_itemData.m_quality ?? 1) * dt);
             m_lineLength -= Mathf.Lerp(m_pullLineSpeed, m_pullLineSpeedMaxSkill, skill) * dt;
         }
         var tip = RodTip().position;
