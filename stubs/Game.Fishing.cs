@@ -126,7 +126,8 @@ public class Fish : MonoBehaviour, IMonoUpdater
                 away.y = 0f;
                 m_waypoint = transform.position + away.normalized * 10f;
             }
-            if (IsEscaping()) SwimTo(m_waypoint, fixedDeltaTime);
+            m_fast = IsEscaping();
+            if (m_fast) SwimTo(m_waypoint, fixedDeltaTime);
             return;
         }
         var heard = Player.GetPlayerNoiseRange(transform.position);
@@ -153,7 +154,7 @@ public class Fish : MonoBehaviour, IMonoUpdater
 
     private void SwimTo(Vector3 to, float dt)
     {
-        var speed = m_fast || IsEscaping() ? m_speed * m_avoidSpeedScale : m_speed;
+        var speed = m_fast ? m_speed * m_avoidSpeedScale : m_speed;
         var gap = to - transform.position;
         if (gap.sqrMagnitude > 0.0001f)
         {
