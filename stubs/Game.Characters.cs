@@ -144,7 +144,7 @@ public class SE_Demister : StatusEffect
 {
     public GameObject m_ballPrefab;
     public Vector3 m_offset = new Vector3(0f, 2f, 0f);
-    public float m_maxDistance = 50f;
+    public float m_maxDistance = 5f;
     public float m_noiseDistance = 1.5f;
     public float m_ballAcceleration = 4f;
     public float m_ballMaxSpeed = 10f;
@@ -307,12 +307,14 @@ public class Player : Humanoid
     {
         m_attached = true;
         m_doodadController = doodadController;
+        m_zanim?.SetBool(ZSyncAnimation.GetHash("attach_chair"), true);
     }
 
     public void AttachStop()
     {
         m_attached = false;
         m_doodadController = null;
+        m_zanim?.SetBool(ZSyncAnimation.GetHash("attach_chair"), false);
     }
 
     public void StartEmote(string emote) => m_emoteState = emote;

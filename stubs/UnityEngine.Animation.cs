@@ -1,6 +1,6 @@
 // Stand-in for Unity's animation (UnityEngine, UnityEngine.Playables, UnityEngine.Animations):
 // an Animator that gives its bones (by the names its Avatar holds), its states and its bool
-// parameters plainly; clips hold evenly spaced rotations per bone; a playable graph poses the
+// parameters plainly, and writes its state's pose to its bones in each frame's animation step; clips hold evenly spaced rotations per bone; a playable graph poses the
 // output's animator with its clip at the time it is given.
 using System;
 using System.Collections.Generic;
@@ -65,7 +65,27 @@ namespace UnityEngine
     {
         private Dictionary<int, bool> _bools = new Dictionary<int, bool>();
 
-        internal override void Copied() => _bools = new Dictionary<int, bool>(_bools);
+        internal override void Copied()
+        {
+            _bools = new Dictionary<int, bool>(_bools);
+            Pose = new Dictionary<HumanBodyBones, Quaternion>(Pose);
+        }
+
+        /// <summary>The local turn of each posed bone in the state playing now, set by whoever plays the rig.</summary>
+        public Dictionary<HumanBodyBones, Quaternion> Pose { get; private set; } = new Dictionary<HumanBodyBones, Quaternion>();
+
+        /// <summary>The animation step: every live animator poses its bones.</summary>
+        internal static void AnimateAll()
+        {
+            foreach (var animator in FindObjectsByType<Animator>().Where(a => a.enabled))
+            {
+                foreach (var pair in animator.Pose)
+                {
+                    var bone = animator.GetBoneTransform(pair.Key);
+                    if (bone != null) bone.localRotation = pair.Value;
+                }
+            }
+        }
 
         public Avatar avatar { get; set; }
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }

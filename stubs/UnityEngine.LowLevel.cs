@@ -24,6 +24,7 @@ namespace UnityEngine.LowLevel
             [typeof(UnityEngine.PlayerLoop.FixedUpdate.ScriptRunBehaviourFixedUpdate)] = () => Host.Run("FixedUpdate"),
             [typeof(UnityEngine.PlayerLoop.FixedUpdate.PhysicsFixedUpdate)] = Rigidbody.StepAll,
             [typeof(UnityEngine.PlayerLoop.Update.ScriptRunBehaviourUpdate)] = () => Host.Run("Update"),
+            [typeof(UnityEngine.PlayerLoop.PreLateUpdate.DirectorUpdateAnimationBegin)] = Animator.AnimateAll,
             [typeof(UnityEngine.PlayerLoop.PreLateUpdate.ScriptRunBehaviourLateUpdate)] = () => Host.Run("LateUpdate"),
         };
 

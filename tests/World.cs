@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -23,7 +24,7 @@ internal sealed class World : IDisposable
     private readonly GameObject _prefabs;
     private readonly GameObject _loader;
 
-    public World(bool graphics = true, string config = null, bool player = true)
+    public World(bool graphics = true, string config = null, bool player = true, System.Action<GameObject> dress = null)
     {
         PlayRules.ForTest = null;
         UnityEngine.Random.InitState(7);
@@ -57,7 +58,7 @@ internal sealed class World : IDisposable
         Plugin = _loader.AddComponent<Plugin>();
         if (player)
         {
-            Player = AddPlayer(new Vector3(0f, Sea + 1f, 0f));
+            Player = AddPlayer(new Vector3(0f, Sea + 1f, 0f), dress);
             Player.m_localPlayer = Player;
         }
     }
@@ -94,10 +95,12 @@ internal sealed class World : IDisposable
         return ff;
     }
 
-    public Player AddPlayer(Vector3 at)
+    /// <summary>A player with a rod; dress gives the body its parts (a rig) before it wakes.</summary>
+    public Player AddPlayer(Vector3 at, System.Action<GameObject> dress = null)
     {
         var go = new GameObject("Player");
         go.transform.position = at;
+        dress?.Invoke(go);
         go.AddComponent<ZNetView>();
         go.AddComponent<Rigidbody>().isKinematic = true;
         go.AddComponent<ZSyncAnimation>();
@@ -178,6 +181,10 @@ internal sealed class World : IDisposable
         foreach (var ff in FishingFloat.GetAllInstances().ToArray()) UnityEngine.Object.Destroy(ff.gameObject);
         foreach (var p in Player.GetAllPlayers().ToArray()) UnityEngine.Object.Destroy(p.gameObject);
         foreach (var fish in Fish.Instances.ToArray()) UnityEngine.Object.Destroy(((Fish)fish).gameObject);
+        foreach (var root in UnityEngine.Object.FindObjectsByType<Transform>().Where(t => t.parent == null && t.gameObject != _loader))
+        {
+            UnityEngine.Object.Destroy(root.gameObject);
+        }
         Host.PlayFrame();
         // A frame with no world loaded, so the plugin forgets what it tracked.
         Host.PlayFrame();
