@@ -35,14 +35,19 @@ public class StartTests
         var without = PlayerLoop.GetDefaultPlayerLoop();
         without.subSystemList = without.subSystemList.Take(2).ToArray();
         PlayerLoop.SetPlayerLoop(without);
+        var console = System.Console.Out;
+        var told = new StringWriter();
+        System.Console.SetOut(told);
         try
         {
             using var world = new World();
             Assert.Equal(0, AfterAnimation.PlacesForTest());
             Assert.True(Patched() > 0);
+            Assert.Contains("[Warning:Rodnarök] Unity's loop has no place after its animation", told.ToString());
         }
         finally
         {
+            System.Console.SetOut(console);
             PlayerLoop.SetPlayerLoop(loop);
         }
     }
