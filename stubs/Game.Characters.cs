@@ -37,9 +37,6 @@ public class ZSyncAnimation : MonoBehaviour
 public class VisEquipment : MonoBehaviour
 {
     private int m_currentRightItemHash;
-
-    /// <summary>Shows an item in the right hand, by its prefab name's hash.</summary>
-    public void SetRightItem(string name) => m_currentRightItemHash = string.IsNullOrEmpty(name) ? 0 : name.GetStableHashCode();
 }
 
 public class ItemDrop : MonoBehaviour
@@ -405,9 +402,6 @@ public class Hud : MonoBehaviour
 
     public Image m_crosshairBow;
 
-    /// <summary>How many times the stamina bar flashed empty.</summary>
-    public int EmptyFlashes { get; private set; }
-
     private void Awake() => instance = this;
 
     private void Update()
@@ -421,5 +415,7 @@ public class Hud : MonoBehaviour
     {
     }
 
-    public void StaminaBarEmptyFlash() => EmptyFlashes++;
+    public void StaminaBarEmptyFlash()
+    {
+    }
 }

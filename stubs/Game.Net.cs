@@ -81,7 +81,6 @@ public class ZDO
     public void Set(int key, long value) => _values[key] = value;
     public void Set(int key, bool value) => _values[key] = value;
     public void Set(int key, Vector3 value) => _values[key] = value;
-    public void Set(int key, string value) => _values[key] = value;
     public void Set(KeyValuePair<int, int> key, ZDOID id) => _values[key.Key] = id;
     public void Set(string name, ZDOID id) => Set(GetHashZDOID(name), id);
 
@@ -90,7 +89,6 @@ public class ZDO
     public long GetLong(int key, long fallback = 0L) => Get(key, fallback);
     public bool GetBool(int key, bool fallback = false) => Get(key, fallback);
     public Vector3 GetVec3(int key, Vector3 fallback) => Get(key, fallback);
-    public string GetString(int key, string fallback = "") => Get(key, fallback);
     public ZDOID GetZDOID(KeyValuePair<int, int> key) => Get(key.Key, ZDOID.None);
     public ZDOID GetZDOID(string name) => GetZDOID(GetHashZDOID(name));
 }

@@ -23,7 +23,6 @@ namespace UnityEngine
         }
 
         public Vector3 linearVelocity { get; set; }
-        public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
 
         public Quaternion rotation
@@ -32,13 +31,14 @@ namespace UnityEngine
             set => transform.rotation = value;
         }
 
+        /// <summary>Every body weighs one, so a force is its acceleration.</summary>
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
             switch (mode)
             {
-                case ForceMode.Force: _push += force / mass; break;
+                case ForceMode.Force:
                 case ForceMode.Acceleration: _push += force; break;
-                case ForceMode.Impulse: linearVelocity += force / mass; break;
+                case ForceMode.Impulse:
                 default: linearVelocity += force; break;
             }
         }
@@ -196,7 +196,6 @@ namespace UnityEngine
         public int height { get; }
         public TextureWrapMode wrapMode { get; set; }
         public void SetPixel(int x, int y, Color colour) => _pixels[y * width + x] = colour;
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
         public void Apply() { }
     }
 
@@ -208,11 +207,9 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public float pixelsPerUnit { get; private set; }
+        private Texture2D _texture;
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, pixelsPerUnit = pixelsPerUnit };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => new Sprite { _texture = texture };
     }
 
     public enum LightType { Spot, Directional, Point }
@@ -269,13 +266,13 @@ namespace UnityEngine
 
     public class Gradient
     {
-        public GradientColorKey[] colorKeys { get; private set; } = Array.Empty<GradientColorKey>();
-        public GradientAlphaKey[] alphaKeys { get; private set; } = Array.Empty<GradientAlphaKey>();
+        private GradientColorKey[] _colours = Array.Empty<GradientColorKey>();
+        private GradientAlphaKey[] _alphas = Array.Empty<GradientAlphaKey>();
 
         public void SetKeys(GradientColorKey[] colours, GradientAlphaKey[] alphas)
         {
-            colorKeys = (GradientColorKey[])colours.Clone();
-            alphaKeys = (GradientAlphaKey[])alphas.Clone();
+            _colours = (GradientColorKey[])colours.Clone();
+            _alphas = (GradientAlphaKey[])alphas.Clone();
         }
     }
 
@@ -287,8 +284,8 @@ namespace UnityEngine
 
     public class AnimationCurve
     {
-        public AnimationCurve(params Keyframe[] keys) => this.keys = keys;
-        public Keyframe[] keys { get; }
+        private readonly Keyframe[] _keys;
+        public AnimationCurve(params Keyframe[] keys) => _keys = keys;
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value) =>
             new AnimationCurve(new Keyframe(timeStart, value), new Keyframe(timeEnd, value));
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
