@@ -15,7 +15,7 @@ public class SpawnSystem : MonoBehaviour
     /// <summary>The chance, in percent, of a level up at a place; the stand-in world adds nothing to the base.</summary>
     public static float GetLevelUpChance(Vector3 position, SpawnData spawn) => GetLevelUpChance(position, spawn.m_levelUpChance);
 
-    public static float GetLevelUpChance(Vector3 position, float levelUpChance) => levelUpChance > 0f ? levelUpChance : 10f;
+    public static float GetLevelUpChance(Vector3 position, float levelUpChance) => levelUpChance;
 
     public class SpawnData
     {
