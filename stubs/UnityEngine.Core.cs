@@ -281,8 +281,6 @@ namespace UnityEngine
             }
         }
 
-        public bool isActiveAndEnabled => Live;
-
         internal bool Live => !Destroyed && _enabled && gameObject.activeInHierarchy;
     }
 
@@ -392,8 +390,6 @@ namespace UnityEngine
             return new Vector3(turned.x / localScale.x, turned.y / localScale.y, turned.z / localScale.z);
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-
         public Vector3 TransformVector(Vector3 v) => rotation * Scale(lossyScale, v);
 
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
@@ -406,7 +402,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>
@@ -436,7 +431,6 @@ namespace UnityEngine
         {
             Time.deltaTime = seconds;
             Time.time += seconds;
-            Time.frameCount++;
             _fixedDue += seconds;
             foreach (var b in Live().Where(b => !b.Started).ToList())
             {

@@ -6,7 +6,7 @@ namespace Rodnarok.Tests;
 
 public class FightTests
 {
-    private static readonly AccessTools.FieldRef<Fish, float> NextEscape = AccessTools.FieldRefAccess<Fish, float>("m_nextEscape");
+    internal static readonly AccessTools.FieldRef<Fish, float> NextEscape = AccessTools.FieldRefAccess<Fish, float>("m_nextEscape");
     private static readonly AccessTools.FieldRef<FishingFloat, float> LineLength = AccessTools.FieldRefAccess<FishingFloat, float>("m_lineLength");
 
     /// <summary>A fish of a school hooked on the local player's float, resting, the line let go.</summary>
@@ -28,7 +28,7 @@ public class FightTests
         Assert.True(world.Until(fish.IsEscaping, 0.1f));
     }
 
-    private static void Heave(World world) =>
+    internal static void Heave(World world) =>
         world.Player.SetControls(Vector3.zero, false, false, true, false, false, false, false, false, false, false);
 
     private static float Spent(World world, float seconds)

@@ -7,8 +7,6 @@ namespace Rodnarok.Tests;
 
 public class RingAndCalmTests
 {
-    private static readonly AccessTools.FieldRef<Fish, float> NextEscape = AccessTools.FieldRefAccess<Fish, float>("m_nextEscape");
-
     private static Image Bow(World world)
     {
         var hud = new GameObject("Hud").AddComponent<Hud>();
@@ -43,7 +41,7 @@ public class RingAndCalmTests
         world.Hold(true);
         Assert.True(world.Until(() => ff.GetCatch() != null, 1f));
         var fish = ff.GetCatch();
-        NextEscape(fish) = Time.time;
+        FightTests.NextEscape(fish) = Time.time;
         world.Play(0.5f);
         var ring = CrosshairRing.ImageForTest;
         Assert.Equal(new Color(1f, 0.25f, 0.22f, 1f).g, ring.color.g, 3);
@@ -51,14 +49,14 @@ public class RingAndCalmTests
         Assert.True(CrosshairRing.TrackForTest.gameObject.activeSelf);
 
         world.Hold(false);
-        NextEscape(fish) = Time.time + 100f;
+        FightTests.NextEscape(fish) = Time.time + 100f;
         Assert.True(world.Until(() => !fish.IsEscaping(), 4f));
         world.Play(0.1f);
         Assert.Equal(RingDraw.YellowG, ring.color.g, 3);
 
-        world.Player.SetControls(Vector3.zero, false, false, true, false, false, false, false, false, false, false);
+        FightTests.Heave(world);
         world.Play(0.4f);
-        world.Player.SetControls(Vector3.zero, false, false, true, false, false, false, false, false, false, false);
+        FightTests.Heave(world);
         world.Play(0.06f);
         Assert.NotEqual(0f, CrosshairRing.ShakeForTest);
         Assert.True(CrosshairRing.WoundForTest < 1f);
