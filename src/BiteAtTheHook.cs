@@ -213,6 +213,17 @@ namespace Rodnarok
             __result = Schools.FloatFor(__instance);
             return false;
         }
+
+        // A world fish leaves alone a float that a school or a called fish is coming to.
+        [UsedImplicitly]
+        private static void Postfix(Fish __instance, ref FishingFloat __result)
+        {
+            if (__result != null && !Schools.IsOurs(__instance) && !Schools.IsCalled(__instance)
+                && !Arrival.WildFishMayTake(Schools.Claimed(__result)))
+            {
+                __result = null;
+            }
+        }
     }
 
     // Which school fish is moving right now, so that the noise

@@ -248,7 +248,7 @@ namespace Rodnarok
                 MarkComing(fish, coming);
                 MarkGoing(fish, fish == goingForBait ? coming : ZDOID.None);
             }
-            if (cast.Float != null) MarkClaim(cast.Float, Arrival.Claimed(true, cast.Hooked));
+            if (cast.Float != null) MarkClaim(cast.Float, Arrival.Claimed(!cast.NoSchool, cast.Hooked));
         }
 
         /// The fish this cast's bite is on, unless the cast has been hooked.
@@ -584,6 +584,8 @@ namespace Rodnarok
             public float SwimUnder;
             public bool Hooked;
             public bool Spooked;
+            /// Too little water for a school: nothing comes, and the float is left to the world's fish.
+            public bool NoSchool;
             /// The world's own fish called to the bait instead of a school.
             public Fish Called;
             public bool Hinted;
@@ -975,6 +977,7 @@ namespace Rodnarok
                     return;
                 case ArrivalChoice.TooLittleWater:
                     cast.Came = true;
+                    cast.NoSchool = true;
                     TooLittleWaterForTest++;
                     Log.Info("No school for " + chosen + ": the water by the float gives it no place to come from or no way out.");
                     if (Player.m_localPlayer != null)
