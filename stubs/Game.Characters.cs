@@ -70,12 +70,13 @@ public class ItemDrop : MonoBehaviour
     }
 }
 
-/// <summary>An attack with a weapon; a projectile attack fires its projectile from the spawn point.</summary>
+/// <summary>An attack with a weapon, lasting a short while; a projectile attack fires its projectile from the spawn point.</summary>
 public class Attack
 {
     public float m_attackStamina;
     public GameObject m_attackProjectile;
     public float m_projectileVel = 20f;
+    internal float m_endsAt;
     private Humanoid m_character;
     private ItemDrop.ItemData m_weapon;
 
@@ -84,6 +85,7 @@ public class Attack
         var attack = (Attack)MemberwiseClone();
         attack.m_character = character;
         attack.m_weapon = weapon;
+        attack.m_endsAt = Time.time + 0.5f;
         character.m_currentAttack = attack;
         if (m_attackProjectile != null) attack.FireProjectile();
         return true;
@@ -94,7 +96,7 @@ public class Attack
     {
         var t = m_character.transform;
         spawnPoint = t.position + Vector3.up * 1.5f + t.forward * 0.5f;
-        aimDir = m_character.GetLookDir();
+        aimDir = t.forward;
     }
 
     private void FireProjectile()
@@ -213,7 +215,6 @@ public class Character : MonoBehaviour
     protected float m_turnSpeed = 300f;
     internal Attack m_currentAttack;
     protected SEMan m_seman = new SEMan();
-    public Vector3 LookDir = Vector3.forward;
 
     protected virtual void Awake()
     {
@@ -225,7 +226,6 @@ public class Character : MonoBehaviour
 
     internal override void Copied() => m_seman = new SEMan();
 
-    public Vector3 GetLookDir() => LookDir;
     public SEMan GetSEMan() => m_seman;
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
     public virtual bool IsBlocking() => m_blocking;
@@ -363,7 +363,7 @@ public class Player : Humanoid
 
     private void Update()
     {
-        if (m_currentAttack != null && !m_attackHold) m_currentAttack = null;
+        if (m_currentAttack != null && Time.time >= m_currentAttack.m_endsAt) m_currentAttack = null;
         var weapon = GetCurrentWeapon();
         if (weapon != null && weapon.m_shared.m_ammoType != "") UpdateAttackBowDraw(weapon, Time.deltaTime);
     }
@@ -386,7 +386,6 @@ public class Player : Humanoid
         {
             m_attackDrawTime = 0f;
             weapon.m_shared.m_attack.Start(this, weapon);
-            m_currentAttack = null;
         }
     }
 

@@ -350,7 +350,8 @@ public class FishingFloat : MonoBehaviour
         if (owner.IsBlocking() && owner.HaveStamina())
         {
             TryToHook();
-            if (m_catch != null) player?.UseStamina(m_catch.GetStaminaUse() * (m_catch.GetComponent<ItemDrop>()?.m_itemData.m_quality ?? 1) * dt);
+            // The catch costs its stamina use by quality, from full at skill 0 down to a fifth at full skill.
+            if (m_catch != null) player?.UseStamina(m_catch.GetStaminaUse() * (m_catch.GetComponent<ItemDrop>()?.m_itemData.m_quality ?? 1) * Mathf.Lerp(1f, 0.2f, skill) * dt);
             m_lineLength -= Mathf.Lerp(m_pullLineSpeed, m_pullLineSpeedMaxSkill, skill) * dt;
         }
         var tip = RodTip().position;

@@ -49,6 +49,8 @@ public class FightTests
         Struggle(world, fish);
         world.Hold(true);
         Assert.Equal(3.5f, Spent(world, 1f), 1);
+        world.Player.m_skillFactor = 1f;
+        Assert.Equal(0.7f, Spent(world, 1f), 1);
     }
 
     [Fact]

@@ -80,13 +80,14 @@ public class SchoolTests
         var kind = world.FishKind("Fish1");
         PlayRules.ForTest = FishingRules.Default.With(waitMin: 60f, waitMax: 60f, callWorldFish: false, wary: false);
         var wild = Object.Instantiate(kind, new Vector3(0f, World.Sea - 2f, 14f), Quaternion.identity).GetComponent<Fish>();
+        wild.m_swimRange = 4f;
         var ff = world.Cast(new Vector3(0f, 0f, 10f));
         Assert.False(world.Until(() => Nibbler(ff) != null, 20f), "a world fish took a claimed float");
 
         Object.Destroy(ff.gameObject);
         world.Zones.GroundHeight = _ => World.Sea - 0.5f;
         var shallow = world.Cast(new Vector3(0f, 0f, 10f));
-        Assert.True(world.Until(() => Nibbler(shallow) == wild, 20f), "the world fish kept off");
+        Assert.True(world.Until(() => Nibbler(shallow) == wild, 10f), "the world fish kept off");
     }
 
     [Fact]

@@ -115,15 +115,16 @@ public class WispAndSeatTests
     [Fact]
     public void ASeatedAnglerBlocksDrawsAndCastsTowardTheAimWithinTheChairsArc()
     {
-        using var world = new World();
+        using var world = new World(dress: Rig);
         var player = world.Player;
+        player.transform.rotation = Quaternion.Euler(0f, 30f, 0f);
         player.AttachStart();
         Controls(player, block: true);
         Assert.True(player.IsAttached());
         Assert.True(player.IsBlocking());
         Controls(player);
 
-        player.m_lookYaw = Quaternion.Euler(0f, 90f, 0f);
+        player.m_lookYaw = Quaternion.Euler(0f, 120f, 0f);
         Controls(player, attackHold: true);
         world.Play(0.3f);
         Assert.True(player.IsDrawingBow());
@@ -132,7 +133,9 @@ public class WispAndSeatTests
         var ff = FishingFloat.GetAllInstances().Single();
         Assert.True(player.IsAttached());
         var flight = ff.GetComponent<Rigidbody>().linearVelocity;
-        Assert.Equal(60f, Mathf.Atan2(flight.x, flight.z) * Mathf.Rad2Deg, 1);
+        Assert.Equal(90f, Mathf.Atan2(flight.x, flight.z) * Mathf.Rad2Deg, 1);
+        world.Play(0.2f);
+        Assert.Equal(SeatedPose.Throw, SeatedRodPose.ShowingForTest(player));
 
         player.SetControls(Vector3.forward, false, false, false, false, false, false, false, false, false, false);
         Assert.False(player.IsAttached());
@@ -141,7 +144,7 @@ public class WispAndSeatTests
         Controls(player, attackHold: true);
         world.Play(0.4f);
         Assert.True(player.InEmote());
-        Assert.Equal(90f, player.transform.rotation.eulerAngles.y, 1);
+        Assert.Equal(120f, player.transform.rotation.eulerAngles.y, 1);
     }
 
     [Fact]
