@@ -486,8 +486,12 @@ namespace Rodnarok {
 
     private static void End(ZDOID id) {
       // End is safe to call for an id that is not in Floats; it only removes the entry.
-      if (Floats.TryGetValue(id, out Coming coming) && coming.Lasting != null)
+      if (Floats.TryGetValue(id, out Coming coming) && coming.Lasting != null) {
+        // The fin's own copy of its material does not go with the object.
+        if (coming.Kind == ArrivalSignKind.Fin)
+          UnityEngine.Object.Destroy(coming.Lasting.transform.Find("Fin").GetComponent<MeshRenderer>().material);
         UnityEngine.Object.Destroy(coming.Lasting);
+      }
       Floats.Remove(id);
     }
 
@@ -496,7 +500,11 @@ namespace Rodnarok {
       // Forget clears everything without checking whether a float still exists. Pieces already
       // destroyed by the scene are skipped.
       foreach (Coming coming in Floats.Values)
-        if (coming.Lasting != null) UnityEngine.Object.Destroy(coming.Lasting);
+        if (coming.Lasting != null) {
+          if (coming.Kind == ArrivalSignKind.Fin)
+            UnityEngine.Object.Destroy(coming.Lasting.transform.Find("Fin").GetComponent<MeshRenderer>().material);
+          UnityEngine.Object.Destroy(coming.Lasting);
+        }
       Floats.Clear();
       foreach (Piece piece in Pieces)
         if (piece.Go != null) UnityEngine.Object.Destroy(piece.Go);

@@ -1252,6 +1252,12 @@ internal static class ArrivalSigns
         {
             if (coming.Lasting != null)
             {
+                // The fin's own copy of its material does not go with the object.
+                if (coming.Kind == ArrivalSignKind.Fin)
+                {
+                    Object.Destroy(coming.Lasting.transform.Find("Fin").GetComponent<MeshRenderer>().material);
+                }
+
                 Object.Destroy(coming.Lasting);
             }
 
@@ -1272,6 +1278,11 @@ internal static class ArrivalSigns
         {
             if (coming.Lasting != null)
             {
+                if (coming.Kind == ArrivalSignKind.Fin)
+                {
+                    Object.Destroy(coming.Lasting.transform.Find("Fin").GetComponent<MeshRenderer>().material);
+                }
+
                 Object.Destroy(coming.Lasting);
             }
 

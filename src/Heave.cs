@@ -90,11 +90,10 @@ internal static class Heave
     // forward by at most RestCut, but never to less than one and a half seconds past the lift.
     public static float ShortenRest(float nextStruggle, float liftEnds)
     {
-        // lifted is when the lift began. A struggle due within 1.5 s of that is drawn in to the
-        // lift's end at the latest: with a lift from 10.0 to 10.3, a struggle at 11.0 becomes
-        // 10.3.
+        // lifted is when the lift began. A struggle due within 1.5 s of that is put at the lift's
+        // end: with a lift from 10.0 to 10.3, a struggle at 10.1 or at 11.0 becomes 10.3.
         var lifted = liftEnds - LiftSeconds;
-        if (nextStruggle - lifted <= 1.5f) return Math.Min(nextStruggle, liftEnds);
+        if (nextStruggle - lifted <= 1.5f) return liftEnds;
         // With a lift ending at 10.3, a struggle at 15 becomes max(11.8, 13) = 13, and one at 12
         // becomes 11.8.
         return Math.Min(nextStruggle, Math.Max(liftEnds + 1.5f, nextStruggle - RestCut));

@@ -324,8 +324,8 @@ internal static class Schools
         // A fish the game caught for a float of its own leaves no school to be done with.
         Uncall(fish);
         // Uncall runs before the school check, so a called fish is let go even when it belongs to
-        // no cast; a second hook on the same cast does nothing.
-        if (ff == null || !CastOf.TryGetValue(fish, out var cast) || cast.Hooked)
+        // no school; its float's cast is hooked too. A second hook on the same cast does nothing.
+        if (ff == null || !(CastOf.TryGetValue(fish, out var cast) || Casts.TryGetValue(ff, out cast) && cast.Called == fish) || cast.Hooked)
         {
             return;
         }
@@ -595,7 +595,7 @@ internal static class Schools
         {
             // Cast.Called is checked twice: 'is not null' tests the reference, '!= null' uses
             // Unity's check for a destroyed object.
-            if (cast.Called != null && !cast.Hooked)
+            if (cast.Called != null && !cast.Hooked && !cast.Spooked)
             {
                 Approach(cast.Called, cast.Float);
             }
@@ -613,8 +613,18 @@ internal static class Schools
             return;
         }
 
-        // Destroyed fish are dropped before any indexing, so Biter indexes only live fish.
+        // Destroyed fish are dropped before any indexing, so Biter indexes only live fish. The pick
+        // follows its fish; a destroyed biter clears it, so another may be picked.
+        var biting = cast.Biter >= 0 && cast.Biter < cast.Fish.Count ? cast.Fish[cast.Biter] : null;
         cast.Fish.RemoveAll(f => f == null);
+        if (biting is not null)
+        {
+            cast.Biter = cast.Fish.IndexOf(biting);
+            if (cast.Biter < 0)
+            {
+                cast.BiterFreeAt = float.MaxValue;
+            }
+        }
 
         if (Startled(cast))
         {

@@ -631,7 +631,7 @@ namespace Rodnarok
             // later. A call never runs the school logic below.
             if (!ReferenceEquals(cast.Called, null))
             {
-                if (cast.Called != null && !cast.Hooked) Approach(cast.Called, cast.Float);
+                if (cast.Called != null && !cast.Hooked && !cast.Spooked) Approach(cast.Called, cast.Float);
                 if (cast.Called == null && !cast.Hooked)
                 {
                     Uncall(cast.Called);
@@ -641,7 +641,15 @@ namespace Rodnarok
                 }
                 return;
             }
+            // The pick follows its fish past the destroyed ones; a destroyed biter clears it, so
+            // another may be picked.
+            Fish biting = cast.Biter >= 0 && cast.Biter < cast.Fish.Count ? cast.Fish[cast.Biter] : null;
             cast.Fish.RemoveAll(f => f == null);
+            if (!ReferenceEquals(biting, null))
+            {
+                cast.Biter = cast.Fish.IndexOf(biting);
+                if (cast.Biter < 0) cast.BiterFreeAt = float.MaxValue;
+            }
             if (Startled(cast)) return;
             if (!cast.In) DriftIn(cast);
             // A school that started more than half a metre below its swim depth doesn't leap
@@ -690,7 +698,7 @@ namespace Rodnarok
                 }
             }
             // A biter already picked, shown by BiterFreeAt below MaxValue, is not replaced here;
-            // only Missed and Fright clear it.
+            // only Missed, Fright and a destroyed biter clear it.
             if (cast.Hooked || cast.Fish.Count == 0 || cast.BiterFreeAt < float.MaxValue) return;
             int near = cast.Fish.Count(f => Across(f.transform.position, cast.Float.transform.position) < Near);
             if (!School.ReadyToBite(Time.time - cast.CameAt, cast.SwimSeconds, near, cast.Fish.Count, cast.Spooked)) return;

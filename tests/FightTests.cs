@@ -170,6 +170,7 @@ public class FightRuleTests
         Assert.True(global::Rodnarok.Heave.StaminaEnough(0f, 0f));
         Assert.Equal(13.4f, global::Rodnarok.Heave.Cost(20f, 1f), 3);
         Assert.Equal(10.3f, global::Rodnarok.Heave.ShortenRest(11f, 10.3f), 3);
+        Assert.Equal(10.3f, global::Rodnarok.Heave.ShortenRest(10.1f, 10.3f), 3);
         Assert.Equal(13f, global::Rodnarok.Heave.ShortenRest(15f, 10.3f), 3);
         Assert.Equal(0.65f, global::Rodnarok.Heave.Jolt(0.3f, 1.3f), 3);
         Assert.Equal(0f, global::Rodnarok.Heave.WindExtra(0.3f, 2f, 1f));

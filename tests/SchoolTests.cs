@@ -45,6 +45,23 @@ public class SchoolTests
     }
 
     [Fact]
+    public void AFishDestroyedDuringABiteLeavesTheRestOfTheSchoolBiting()
+    {
+        foreach (var biterGoes in new[] { false, true })
+        {
+            using var world = new World();
+            world.FishKind("Fish1", groupMin: 4, groupMax: 4);
+            PlayRules.ForTest = FishingRules.Default.With(waitMin: 1f, waitMax: 1f, wary: false);
+            var ff = world.Cast(new Vector3(0f, 0f, 10f));
+            Assert.True(world.Until(() => Schools.WaitingForTest(ff).Waiting != null, 60f), "no biter picked");
+            var biter = Schools.WaitingForTest(ff).Waiting;
+            Object.Destroy((biterGoes ? biter : Ours().First(f => f != biter)).gameObject);
+            Assert.True(world.Until(() => Nibbler(ff) != null, 60f), "no bite");
+            if (!biterGoes) Assert.Same(biter, Nibbler(ff));
+        }
+    }
+
+    [Fact]
     public void WithSchoolsOffOneFishComes()
     {
         using var world = new World();
@@ -71,6 +88,25 @@ public class SchoolTests
         Assert.True(world.Until(() => ff.GetCatch() == wild, 1f));
         world.Play(0.1f);
         Assert.False(Schools.Claimed(ff));
+    }
+
+    [Fact]
+    public void ACalledFishThatMissesOrTakesTheBaitGetsItsSpeedBack()
+    {
+        foreach (var taken in new[] { 0.0, 1.0 })
+        {
+            using var world = new World();
+            var kind = world.FishKind("Fish1");
+            PlayRules.ForTest = FishingRules.Default.With(wary: false, baitTakeChances: new[] { taken });
+            var ff = world.Cast(new Vector3(0f, 0f, 10f));
+            // Made after the float, so the float's step counts the miss before the fish nibbles again.
+            var wild = Object.Instantiate(kind, new Vector3(0f, World.Sea - 2f, 16f), Quaternion.identity).GetComponent<Fish>();
+            var speed = wild.m_speed;
+            Assert.True(world.Until(() => Nibbler(ff) != null, 30f), "no bite");
+            Assert.True(world.Until(() => Schools.LeftFloat(ff), 5f), "the called fish stayed");
+            world.Play(0.5f);
+            Assert.Equal(speed, wild.m_speed);
+        }
     }
 
     [Fact]
