@@ -5,12 +5,12 @@ using System.Linq;
 namespace Rodnarok
 {
     /// <summary>What each bait catches: some fish come for a named bait, and plain
-    /// bait in a local cast catches by biome.</summary>
+    /// bait with BiomeFishOnBait on catches by biome.</summary>
     internal sealed class BaitTable
     {
         /// <summary>
-        /// The one bait that, in a local cast, also calls the fish of the biome and not only those
-        /// naming it.
+        /// The one bait that, with BiomeFishOnBait on, also calls the fish of the biome and not
+        /// only those naming it.
         /// </summary>
         public const string PlainBait = "FishingBait";
 
@@ -52,14 +52,14 @@ namespace Rodnarok
             => bait != null && _fish.TryGetValue(bait, out var list) ? list : NoFish;
 
         /// <summary>
-        /// The fish a bait can call where the angler is; for plain bait in a local
-        /// cast this turns on the biome. A biome of none means wherever fish live.
+        /// The fish a bait can call where the angler is; for plain bait with
+        /// BiomeFishOnBait on, the biome counts too. A biome of none means wherever fish live.
         /// </summary>
-        public IReadOnlyList<string> FishFor(string bait, int biome, bool local)
+        public IReadOnlyList<string> FishFor(string bait, int biome, bool biomeFishOnBait)
         {
-            // Outside a local cast, with any other bait, or with no biome, only fish naming the
+            // With BiomeFishOnBait off, with any other bait, or with no biome, only fish naming the
             // bait come.
-            if (!local || bait != PlainBait || biome == 0) return FishFor(bait);
+            if (!biomeFishOnBait || bait != PlainBait || biome == 0) return FishFor(bait);
             // Plain bait here gathers fish that name it or live in any bit of the biome mask; a
             // prefab listed twice in the catalogue appears once.
             return _kinds.Where(k => Takes(k, bait, biome, true))
@@ -68,33 +68,33 @@ namespace Rodnarok
 
         /// <summary>Whether one fish of the catalogue bites one bait — by name, or by
         /// biome for plain bait. Unknown fish bite nothing.</summary>
-        public bool Takes(string prefab, string bait, int biome, bool local)
+        public bool Takes(string prefab, string bait, int biome, bool biomeFishOnBait)
         {
             // The first catalogue entry with this prefab decides; later duplicates are never
             // consulted.
             var kind = _kinds.FirstOrDefault(k => k.Prefab == prefab);
-            return kind != null && Takes(kind, bait, biome, local);
+            return kind != null && Takes(kind, bait, biome, biomeFishOnBait);
         }
 
         /// <summary>
         /// Biomes are bit flags, so one shared bit is enough for plain bait to call the fish.
         /// </summary>
-        private static bool Takes(FishKind kind, string bait, int biome, bool local)
+        private static bool Takes(FishKind kind, string bait, int biome, bool biomeFishOnBait)
             => kind.Baits.Contains(bait, StringComparer.Ordinal)
-               || (local && bait == PlainBait && (kind.Biomes & biome) != 0);
+               || (biomeFishOnBait && bait == PlainBait && (kind.Biomes & biome) != 0);
 
         /// <summary>Chooses a fish for a bait, optionally only one the spot in hand
         /// can hold. <paramref name="roll"/> is in [0..1].</summary>
         public string Choose(string bait, double roll, Func<string, bool> fits,
-            int biome, bool local)
-            => Pick(FishFor(bait, biome, local), roll, fits);
+            int biome, bool biomeFishOnBait)
+            => Pick(FishFor(bait, biome, biomeFishOnBait), roll, fits);
 
         /// <summary>The same choice with no check on where the fish fits.</summary>
         public string Choose(string bait, double roll)
             => Choose(bait, roll, null);
 
         /// <summary>
-        /// Ignores biome and locality, so only fish naming the bait are candidates.
+        /// Ignores biome and BiomeFishOnBait, so only fish naming the bait are candidates.
         /// </summary>
         public string Choose(string bait, double roll, Func<string, bool> fits)
             => Pick(FishFor(bait), roll, fits);

@@ -113,9 +113,9 @@ internal static class CalmWaters
             var near = places.Where(p => p.Across(centre) <= rules.CalmReach + TileReach).ToList();
             if (near.Count == 0)
             {
-                if (Own.TryGetValue(tile, out var cast))
+                if (Own.TryGetValue(tile, out var kept))
                 {
-                    Write(tile, cast.Corners, cast.One);
+                    Write(tile, kept.Corners, kept.One);
                     Own.Remove(tile);
                 }
             }

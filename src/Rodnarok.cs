@@ -30,7 +30,7 @@ namespace Rodnarok
             }
 
             var zdo = nview.GetZDO();
-            var due = NextEscape.Invoke(fish);
+            var due = NextEscape(fish);
             // Once the fish is unhooked, escaping or past its due time, the key goes back to 0,
             // which readers take as no struggle pending.
             if (!fish.IsHooked() || fish.IsEscaping() || due <= Time.time)
@@ -155,8 +155,8 @@ namespace Rodnarok
                 tell.Strain = floatZdo.GetFloat(StrainKey, 0f);
             }
 
-            var size = FishBook.Current?.Speed(Utils.GetPrefabName(fish.gameObject)) ?? 0f;
-            tell.TautSeconds = StruggleWarning.TautSeconds(size, fishZdo.GetInt(ZDOVars.s_quality, 1), rules);
+            var speed = FishBook.Current?.Speed(Utils.GetPrefabName(fish.gameObject)) ?? 0f;
+            tell.TautSeconds = StruggleWarning.TautSeconds(speed, fishZdo.GetInt(ZDOVars.s_quality, 1), rules);
             tell.Taut = StruggleWarning.Taut(tell.Struggling, tell.Until, tell.TautSeconds);
             tell.Quiver = StruggleWarning.Quiver(tell.Struggling, tell.Taut, tell.Strain);
             tell.Tautness = StruggleWarning.EaseTaut(tell.Tautness, tell.Taut, Time.deltaTime);
@@ -303,7 +303,7 @@ namespace Rodnarok
         [ForTest]
         public static (float until, float restless, float tilt, int looked, bool taut, float tautSeconds, float quiver, float strain, bool struggling, float tautness, float shownQuiver)? StateForTest(FishingFloat ff)
         {
-            return ff != null && Tells.TryGetValue(ff, out var tell) ? (tell.Until, tell.Restless, tell.Tilt, tell.Look?.Count ?? 0, tell.Taut, tell.TautSeconds, tell.Quiver, tell.Strain, tell.Struggling, tell.Tautness, tell.ShownQuiver) : (((float until, float restless, float tilt, int looked, bool taut, float tautSeconds, float quiver, float strain, bool struggling, float tautness, float shownQuiver)?) null);
+            return ff != null && Tells.TryGetValue(ff, out var tell) ? (tell.Until, tell.Restless, tell.Tilt, tell.Look?.Count ?? 0, tell.Taut, tell.TautSeconds, tell.Quiver, tell.Strain, tell.Struggling, tell.Tautness, tell.ShownQuiver) : null;
         }
 
         [ForTest]
@@ -330,7 +330,7 @@ namespace Rodnarok
         [ForTest]
         public static float NextStruggleForTest(Fish fish)
         {
-            return fish != null ? NextEscape.Invoke(fish) : 0f;
+            return fish != null ? NextEscape(fish) : 0f;
         }
     }
 
@@ -356,7 +356,7 @@ namespace Rodnarok
 
         public static void Step(Fish fish)
         {
-            var nview = View.Invoke(fish);
+            var nview = View(fish);
             if (nview == null || !nview.IsValid())
             {
                 return;
@@ -392,8 +392,8 @@ namespace Rodnarok
             {
                 return;
             }
-            var surface = WaterLevel.Invoke(fish) - UnderSurface;
-            var waypoint = Waypoint.Invoke(fish);
+            var surface = WaterLevel(fish) - UnderSurface;
+            var waypoint = Waypoint(fish);
             // A running fish heads 4 m straight away from the local player on the horizontal
             // plane.
             if (Lines.IsRunning(fish) && Player.m_localPlayer != null)
@@ -411,10 +411,10 @@ namespace Rodnarok
             {
                 waypoint.y = surface;
             }
-            Waypoint.Invoke(fish) = waypoint;
+            Waypoint(fish) = waypoint;
             if (fish.transform.position.y < surface)
             {
-                Body.Invoke(fish).AddForce(Vector3.up * PushUp, ForceMode.Acceleration);
+                Body(fish).AddForce(Vector3.up * PushUp, ForceMode.Acceleration);
             }
         }
 
@@ -429,7 +429,7 @@ namespace Rodnarok
                 // When the fish is in its fast mode, the base speed is divided by the avoid scale
                 // so the scaled result equals the wanted speed. For example, wants 6 with scale 2
                 // gives m_speed 3.
-                var fast = Fast.Invoke(fish) && fish.m_avoidSpeedScale > 0f ? wants / fish.m_avoidSpeedScale : wants;
+                var fast = Fast(fish) && fish.m_avoidSpeedScale > 0f ? wants / fish.m_avoidSpeedScale : wants;
                 fish.m_speed = fast;
                 Runs[fish] = (normal, fast);
                 return;
@@ -467,11 +467,10 @@ namespace Rodnarok
 
         public static float Strength(float distance)
         {
-            // 0.9 equals Hover − Reach and 0.85 equals 1 − Faint. Strength is 1 at 0.6 m or
-            // closer, 0.15 at 1.5 m or farther, and 0.575 at 1.05 m.
-            var close = (distance - Reach) / 0.9f;
+            // Strength is 1 at 0.6 m or closer, 0.15 at 1.5 m or farther, and 0.575 at 1.05 m.
+            var close = (distance - Reach) / (Hover - Reach);
             close = close < 0f ? 0f : close > 1f ? 1f : close;
-            return 1f - 0.85f * close;
+            return 1f - (1f - Faint) * close;
         }
     }
 
@@ -699,33 +698,33 @@ namespace Rodnarok
             return bait != null && _fish.TryGetValue(bait, out var catches) ? catches : NoFish;
         }
 
-        public IReadOnlyList<string> FishFor(string bait, int biome, bool local)
+        public IReadOnlyList<string> FishFor(string bait, int biome, bool biomeFishOnBait)
         {
-            // Biome matching applies only to plain bait used locally with a known biome. Every
-            // other case uses the bait table alone.
-            if (!local || bait != PlainBait || biome == 0)
+            // Biome matching applies only to plain bait with BiomeFishOnBait on and a known biome.
+            // Every other case uses the bait table alone.
+            if (!biomeFishOnBait || bait != PlainBait || biome == 0)
             {
                 return FishFor(bait);
             }
             return _kinds.Where(k => Takes(k, bait, biome, true)).Select(k => k.Prefab).Distinct(StringComparer.Ordinal).ToList();
         }
 
-        public bool Takes(string prefab, string bait, int biome, bool local)
+        public bool Takes(string prefab, string bait, int biome, bool biomeFishOnBait)
         {
             // When several kinds share a prefab, only the first one is checked.
             var kind = _kinds.FirstOrDefault(k => k.Prefab == prefab);
-            return kind != null && Takes(kind, bait, biome, local);
+            return kind != null && Takes(kind, bait, biome, biomeFishOnBait);
         }
 
-        private static bool Takes(FishKind kind, string bait, int biome, bool local)
+        private static bool Takes(FishKind kind, string bait, int biome, bool biomeFishOnBait)
         {
             // Biomes is a bit mask, so any overlap with the given biome counts as a match.
-            return kind.Baits.Contains(bait, StringComparer.Ordinal) || local && bait == PlainBait && (kind.Biomes & biome) != 0;
+            return kind.Baits.Contains(bait, StringComparer.Ordinal) || biomeFishOnBait && bait == PlainBait && (kind.Biomes & biome) != 0;
         }
 
-        public string Choose(string bait, double roll, Func<string, bool> fits, int biome, bool local)
+        public string Choose(string bait, double roll, Func<string, bool> fits, int biome, bool biomeFishOnBait)
         {
-            return Pick(FishFor(bait, biome, local), roll, fits);
+            return Pick(FishFor(bait, biome, biomeFishOnBait), roll, fits);
         }
 
         public string Choose(string bait, double roll)

@@ -1037,7 +1037,7 @@ internal static class Schools
         var starts = new Dictionary<string, StartPlace?>();
         var roll = RollForTest ?? UnityEngine.Random.value;
         var biome = FishBook.BiomeAt(home);
-        var local = Rules.BiomeFishOnBait;
+        var biomeFishOnBait = Rules.BiomeFishOnBait;
         // The filter also fills starts for each candidate it tries, so a reachable kind's start
         // place is known afterwards.
         var fish = book.Baits.Choose(bait, roll, candidate =>
@@ -1054,9 +1054,9 @@ internal static class Schools
                 var way = started.HasValue && HasWayOut(home, surface, typical.m_minDepth);
                 starts[candidate] = way ? started : null;
                 return way;
-            }, biome, local) ??
+            }, biome, biomeFishOnBait) ??
             // Nothing reachable: the kind the bait calls anyway.
-            book.Baits.Choose(bait, roll, null, biome, local);
+            book.Baits.Choose(bait, roll, null, biome, biomeFishOnBait);
         var prefabOfFish = book.Prefab(fish);
         if (prefabOfFish == null)
         {
@@ -1065,9 +1065,9 @@ internal static class Schools
         }
 
         var typicalFish = prefabOfFish.GetComponent<Fish>();
-        var callable = Callable(cast.Float, bait, book, biome, local);
+        var callable = Callable(cast.Float, bait, book, biome, biomeFishOnBait);
         var start = starts.TryGetValue(fish, out var chosenStart) ? chosenStart : null;
-        Hint(cast, book, book.Baits.FishFor(bait, biome, local), starts, callable);
+        Hint(cast, book, book.Baits.FishFor(bait, biome, biomeFishOnBait), starts, callable);
         // Both arguments are the same value: a school needs both a start place and a way out, and
         // starts stores null without the way out.
         var schoolPossible = Arrival.WaterAllowsSchool(start.HasValue, start.HasValue);
@@ -1227,7 +1227,7 @@ internal static class Schools
     /// The nearest fish of the world's own, owned here and in the float's range, that takes this bait and
     /// can reach the float over deep enough water, or null.
     /// </summary>
-    private static Fish Callable(FishingFloat ff, string bait, FishBook book, int biome, bool local)
+    private static Fish Callable(FishingFloat ff, string bait, FishBook book, int biome, bool biomeFishOnBait)
     {
         var place = ff.transform.position;
         var surface = ZoneSystem.instance.m_waterLevel;
@@ -1244,7 +1244,7 @@ internal static class Schools
             {
                 var zNetView = fish.GetComponent<ZNetView>();
                 if (zNetView != null && zNetView.IsValid() && zNetView.IsOwner() &&
-                    book.Baits.Takes(Utils.GetPrefabName(fish.gameObject), bait, biome, local))
+                    book.Baits.Takes(Utils.GetPrefabName(fish.gameObject), bait, biome, biomeFishOnBait))
                 {
                     var apart = Vector3.Distance(fish.transform.position, place);
                     if (apart <= ff.m_range && apart < chosenApart)

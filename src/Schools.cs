@@ -950,7 +950,7 @@ namespace Rodnarok
             var starts = new Dictionary<string, StartPlace?>();
             float roll = RollForTest ?? UnityEngine.Random.value;
             int biome = FishBook.BiomeAt(home);
-            bool local = Rules.BiomeFishOnBait;
+            bool biomeFishOnBait = Rules.BiomeFishOnBait;
             // Every candidate that fits gets its start place recorded. If no candidate fits, the
             // same roll is used again without the filter, so a fish is still chosen even though it
             // will have no start place.
@@ -962,7 +962,7 @@ namespace Rodnarok
                 bool fits = start.HasValue && HasWayOut(home, surface, fish.m_minDepth);
                 starts[candidate] = fits ? start : null;
                 return fits;
-            }, biome, local) ?? book.Baits.Choose(bait, roll, (Func<string, bool>)null, biome, local);
+            }, biome, biomeFishOnBait) ?? book.Baits.Choose(bait, roll, null, biome, biomeFishOnBait);
             GameObject prefab = book.Prefab(chosen);
             if (prefab == null)
             {
@@ -970,10 +970,10 @@ namespace Rodnarok
                 return;
             }
             Fish kind = prefab.GetComponent<Fish>();
-            Fish callable = Callable(cast.Float, bait, book, biome, local);
+            Fish callable = Callable(cast.Float, bait, book, biome, biomeFishOnBait);
             // No start place when the chosen fish came only from the unfiltered pick.
             StartPlace? place = starts.TryGetValue(chosen, out StartPlace? found) ? found : null;
-            Hint(cast, book, book.Baits.FishFor(bait, biome, local), starts, callable);
+            Hint(cast, book, book.Baits.FishFor(bait, biome, biomeFishOnBait), starts, callable);
             bool water = Arrival.WaterAllowsSchool(place.HasValue, place.HasValue);
             switch (Arrival.Choose(callable != null, water, GoneSince.Count == 0, Rules))
             {
@@ -1118,7 +1118,7 @@ namespace Rodnarok
         }
 
         /// The nearest of the world's own fish in the float's range that takes the bait and can swim to it through deep enough water.
-        private static Fish Callable(FishingFloat ff, string bait, FishBook book, int biome, bool local)
+        private static Fish Callable(FishingFloat ff, string bait, FishBook book, int biome, bool biomeFishOnBait)
         {
             Vector3 at = ff.transform.position;
             float surface = ZoneSystem.instance.m_waterLevel;
@@ -1132,7 +1132,7 @@ namespace Rodnarok
                 if (!FloatOf(fish).IsNone() || fish.IsHooked() || fish.IsOutOfWater()) continue;
                 ZNetView view = fish.GetComponent<ZNetView>();
                 if (view == null || !view.IsValid() || !view.IsOwner()) continue;
-                if (!book.Baits.Takes(Utils.GetPrefabName(fish.gameObject), bait, biome, local)) continue;
+                if (!book.Baits.Takes(Utils.GetPrefabName(fish.gameObject), bait, biome, biomeFishOnBait)) continue;
                 float distance = Vector3.Distance(fish.transform.position, at);
                 // The range check is three-dimensional. Among fish in range, only one nearer than
                 // the best so far is considered.

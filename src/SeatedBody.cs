@@ -14,11 +14,11 @@ internal static class SeatedBody
     // Whether this holding is one the body is kept through: seated, sitting, not crossing,
     // and in the pose for at least a second.
     public static bool Keeps(bool seated, bool sittingPose, bool crossing, float inPose)
-        => seated && sittingPose && !crossing && inPose >= 1f;
+        => seated && sittingPose && !crossing && inPose >= SettleSeconds;
 
     // Whether a holding that kept the body keeps it no longer.
     public static bool PutsBack(bool seated, bool sittingPose, bool crossing, float inPose, bool kept)
-        => seated && kept && (!sittingPose || crossing || inPose < 1f);
+        => seated && kept && (!sittingPose || crossing || inPose < SettleSeconds);
 
     // Whether a switch held off past its grace is the angler meaning to leave.
     public static bool Forgets(float switchOffFor) => switchOffFor >= SwitchGrace;

@@ -103,12 +103,12 @@ namespace Rodnarok
         private static readonly HashSet<Avatar> Unfit = new HashSet<Avatar>();
         private static string _trouble;
 
-        [ForTestAttribute]
+        [ForTest]
         public static SeatedPose ShowingForTest(Player player) =>
             player != null && Overlays.TryGetValue(player, out Overlay o) && o.Blend.Overlay > 0.5f
                 ? o.Blend.Showing : SeatedPose.None;
 
-        [ForTestAttribute]
+        [ForTest]
         public static string TroubleForTest => _trouble;
 
         /// <summary>
@@ -208,11 +208,11 @@ namespace Rodnarok
         {
             // A rod is recognised by its fishing bait ammo type. Remote players are checked
             // through the visible right-hand item hash, since their weapon is not known locally.
-            if (local) return player.GetCurrentWeapon()?.m_shared.m_ammoType == "$item_fishingbait";
+            if (local) return player.GetCurrentWeapon()?.m_shared.m_ammoType == SeatedFishing.RodAmmo;
             VisEquipment vis = player.GetComponent<VisEquipment>();
             if (vis == null || ObjectDB.instance == null) return false;
             ItemDrop item = ObjectDB.instance.GetItemPrefab(RightItem(vis))?.GetComponent<ItemDrop>();
-            return item != null && item.m_itemData.m_shared.m_ammoType == "$item_fishingbait";
+            return item != null && item.m_itemData.m_shared.m_ammoType == SeatedFishing.RodAmmo;
         }
 
         private static bool FloatOut(Player player) =>
@@ -267,13 +267,13 @@ namespace Rodnarok
         private static Poses ReadPoses(Animator animator, out string trouble)
         {
             trouble = null;
-            AnimationClip[] laid = animator.runtimeAnimatorController != null ? animator.runtimeAnimatorController.animationClips : null;
-            AnimationClip a = laid?.FirstOrDefault(c => c != null && c.name == ThrowClip);
-            AnimationClip f = laid?.FirstOrDefault(c => c != null && c.name == ReelClip);
-            AnimationClip g = laid?.FirstOrDefault(c => c != null && c.name == HoldClip);
+            AnimationClip[] clips = animator.runtimeAnimatorController != null ? animator.runtimeAnimatorController.animationClips : null;
+            AnimationClip throwClip = clips?.FirstOrDefault(c => c != null && c.name == ThrowClip);
+            AnimationClip reelClip = clips?.FirstOrDefault(c => c != null && c.name == ReelClip);
+            AnimationClip holdClip = clips?.FirstOrDefault(c => c != null && c.name == HoldClip);
             // Humanoid bone lookup needs a humanoid rig.
             if (!animator.isHuman) { trouble = "its rig is not humanoid"; return null; }
-            if (a == null || f == null || g == null) { trouble = "the game's fishing clips are not on its controller"; return null; }
+            if (throwClip == null || reelClip == null || holdClip == null) { trouble = "the game's fishing clips are not on its controller"; return null; }
             HumanBodyBones[] bones = Turned.Where(b => animator.GetBoneTransform(b) != null).ToArray();
             var stage = new GameObject("Rodnarok seated rod poses");
             // The stage is inactive while the copy is made, so the copy's components do not start
@@ -293,7 +293,7 @@ namespace Rodnarok
                 // Rebind after stripping and activation, so the animator binds to the copy's
                 // bones.
                 rig.Rebind();
-                Transform[] local = bones.Select(rig.GetBoneTransform).ToArray();
+                Transform[] copyBones = bones.Select(rig.GetBoneTransform).ToArray();
                 bool[] anchored = Anchors(bones);
                 graph = PlayableGraph.Create("Rodnarok seated rod poses");
                 // Manual update mode lets each sample be evaluated at an exact time.
@@ -302,9 +302,9 @@ namespace Rodnarok
                 var poses = new Poses
                 {
                     Bones = bones, Anchored = anchored,
-                    Throw = ReadTrack(graph, output, a, false, local, anchored, copy.transform),
-                    Reel = ReadTrack(graph, output, f, true, local, anchored, copy.transform),
-                    Hold = ReadTrack(graph, output, g, true, local, anchored, copy.transform),
+                    Throw = ReadTrack(graph, output, throwClip, false, copyBones, anchored, copy.transform),
+                    Reel = ReadTrack(graph, output, reelClip, true, copyBones, anchored, copy.transform),
+                    Hold = ReadTrack(graph, output, holdClip, true, copyBones, anchored, copy.transform),
                 };
                 // If all three clips give the same first frame, the copy was never posed and the
                 // data would be useless.

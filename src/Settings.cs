@@ -193,7 +193,7 @@ internal static class Settings
 		const string section = "Fishing";
 		var defaults = FishingRules.Default;
 		// Every Sync call below uses _sync, so it is created before the first entry is bound.
-		_sync = new ConfigSync("fennovex.Rodnarok") { DisplayName = "Rodnarök", CurrentVersion = "0.3.1", ModRequired = true, IsLocked = true };
+		_sync = new ConfigSync(About.Guid) { DisplayName = About.Name, CurrentVersion = "0.3.1", ModRequired = true, IsLocked = true };
 
 		// Difficulty is bound first but filled only after every field exists, since FillFields and
 		// Fields read all of them.
