@@ -104,7 +104,7 @@ namespace Rodnarok
             if (Nibbler(ff) != null && Time.time - NibbleTime(ff) < 0.01f)
             {
                 // Overwritten, not extended: a new bite restarts the one-second pull from now.
-                PulledUntil[ff] = Time.time + 1f;
+                PulledUntil[ff] = Time.time + Bite.PullSeconds;
             }
         }
 
@@ -120,7 +120,7 @@ namespace Rodnarok
             }
 
             // Repeated bumps keep only 0.25 s from the latest one; they do not stack.
-            BumpedUntil[ff] = Time.time + 0.25f;
+            BumpedUntil[ff] = Time.time + Bumps.PullSeconds;
             BumpsForTest++;
         }
 
@@ -128,8 +128,8 @@ namespace Rodnarok
         {
             // Both pulls can act in the same call, so a bitten, bumped float sinks at 26 per
             // second squared.
-            PullFor(ff, PulledUntil, 14f);
-            PullFor(ff, BumpedUntil, 12f);
+            PullFor(ff, PulledUntil, Bite.Pull);
+            PullFor(ff, BumpedUntil, Bumps.Pull);
         }
 
         /// <summary>
@@ -175,8 +175,8 @@ namespace Rodnarok
 
             // The fish is read before the nibbler is cleared. Clearing it keeps this same nibble
             // from counting as a second miss on the next call.
-            Fish fish = Nibbler.Invoke(ff);
-            Nibbler.Invoke(ff) = null;
+            Fish fish = Nibbler(ff);
+            Nibbler(ff) = null;
             // before becomes the new miss count: the first miss stores and passes 1, the second 2.
             Misses.TryGetValue(ff, out var before);
             Misses[ff] = ++before;
@@ -298,17 +298,17 @@ namespace Rodnarok
             // cast.
             if (_gameHookedDrain == null)
             {
-                FishingFloat taught = ZNetScene.instance != null
+                FishingFloat prefab = ZNetScene.instance != null
                     ? ZNetScene.instance.GetPrefab("FishingRodFloat")?.GetComponent<FishingFloat>()
                     : null;
-                if (taught == null)
+                if (prefab == null)
                 {
                     // With no scene yet, the float keeps the game's values and the read is tried
                     // again on the next call.
                     return;
                 }
 
-                _gameHookedDrain = (taught.m_hookedStaminaPerSec, taught.m_hookedStaminaPerSecMaxSkill);
+                _gameHookedDrain = (prefab.m_hookedStaminaPerSec, prefab.m_hookedStaminaPerSecMaxSkill);
             }
 
             FishingRules rules = PlayRules.Now;
@@ -333,7 +333,7 @@ namespace Rodnarok
             {
                 // A reel stamina share of exactly 1 leaves the game's figure in place.
                 return rules.ReelStaminaShare != 1f
-                    ? (float?)Fight.StaminaFigureWhileResting(rules, fish.m_staminaUse)
+                    ? Fight.StaminaFigureWhileResting(rules, fish.m_staminaUse)
                     : null;
             }
 

@@ -18,7 +18,7 @@ internal static class CalmStands
     /// Hashed with the game's stable hash, so every peer reads and writes the same ZDO entry.
     /// </summary>
     private static readonly int SwitchKey = "rodnarok_calm".GetStableHashCode();
-    private static readonly int TrophyHash = "TrophySerpent".GetStableHashCode();
+    private static readonly int TrophyHash = CalmStand.Trophy.GetStableHashCode();
 
     private static readonly AccessTools.FieldRef<ItemStand, ZNetView> View =
         AccessTools.FieldRefAccess<ItemStand, ZNetView>("m_nview");
@@ -95,7 +95,7 @@ internal static class CalmStands
             return text;
         }
 
-        if (!stand.m_canBeRemoved || Holds(view) != "TrophySerpent")
+        if (!stand.m_canBeRemoved || Holds(view) != CalmStand.Trophy)
         {
             return text;
         }
@@ -177,7 +177,7 @@ internal static class CalmStands
 
         // The owner checks the trophy again, so a switch asked for after the item changed does
         // nothing.
-        if (Holds(view) != "TrophySerpent")
+        if (Holds(view) != CalmStand.Trophy)
         {
             return;
         }
@@ -194,7 +194,7 @@ internal static class CalmStands
         return view.GetZDO().GetInt(ZDOVars.s_item) switch
         {
             0 => null,
-            var hash when hash == TrophyHash => "TrophySerpent",
+            var hash when hash == TrophyHash => CalmStand.Trophy,
             _ => "something"
         };
     }

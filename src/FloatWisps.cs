@@ -175,17 +175,17 @@ namespace Rodnarok
                 var id = view != null && view.IsValid() ? view.GetZDO().GetZDOID(GuardsFor) : ZDOID.None;
                 // Null when the guarded player's object is not loaded on this client, and then the
                 // wisp counts as not guarding.
-                var walking = id.IsNone() ? null : ZNetScene.instance.FindInstance(id);
-                if (walking != null)
+                var guarded = id.IsNone() ? null : ZNetScene.instance.FindInstance(id);
+                if (guarded != null)
                 {
-                    Guarding[wisps] = walking;
+                    Guarding[wisps] = guarded;
                 }
             }
 
-            foreach (var step in Guarding)
+            foreach (var pair in Guarding)
             {
-                var wisps = step.Key;
-                var walking = step.Value;
+                var wisps = pair.Key;
+                var guarded = pair.Value;
                 if (!Clearings.TryGetValue(wisps, out var clearing))
                 {
                     // The clone goes into Copies before anything else, so the next Tick does not
@@ -200,25 +200,25 @@ namespace Rodnarok
                     // The range is saved before being set to 6, so End can put it back.
                     clearing = new Clearing { OverWearer = copy, OwnRange = wisps.m_forceField.endRange };
                     Clearings[wisps] = clearing;
-                    wisps.m_forceField.endRange = 6f;
+                    wisps.m_forceField.endRange = FloatWisp.PocketRange;
                 }
                 // The clone may already be destroyed, and Unity's null check covers that.
                 if (clearing.OverWearer != null)
                 {
                     // Kept 3.5 units above the guarded player every frame, while the original wisp
                     // stays over the float.
-                    clearing.OverWearer.transform.position = walking.transform.position + Vector3.up * OverWearer;
+                    clearing.OverWearer.transform.position = guarded.transform.position + Vector3.up * OverWearer;
                 }
             }
 
             // Collected first because End removes from Clearings, which cannot change while it is
             // being enumerated.
             Ended.Clear();
-            foreach (var step in Clearings)
+            foreach (var pair in Clearings)
             {
-                if (!Guarding.ContainsKey(step.Key))
+                if (!Guarding.ContainsKey(pair.Key))
                 {
-                    Ended.Add(step.Key);
+                    Ended.Add(pair.Key);
                 }
             }
             foreach (var wisps in Ended)

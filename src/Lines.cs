@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using HarmonyLib;
 using UnityEngine;
 
@@ -66,8 +67,7 @@ namespace Rodnarok
         /// <returns>How much line this float's struggle has built, 0 when it is none of ours</returns>
         public static float StrainOf(FishingFloat ff)
         {
-            Line line;
-            return ff != null && Strains.TryGetValue(ff, out line) ? line.Strain : 0f;
+            return ff != null && Strains.TryGetValue(ff, out Line line) ? line.Strain : 0f;
         }
 
         /// <returns>The character holding the float's line</returns>
@@ -91,8 +91,7 @@ namespace Rodnarok
         /// <returns>The speed the fish is paying out line at, 0 when it is not running</returns>
         public static float RunSpeedOf(Fish fish)
         {
-            float speed;
-            return fish != null && Running.TryGetValue(fish, out speed) ? speed : 0f;
+            return fish != null && Running.TryGetValue(fish, out float speed) ? speed : 0f;
         }
 
         /// <summary>
@@ -233,19 +232,19 @@ namespace Rodnarok
         {
             line.Struggling = false;
             string text = "A struggle ended, " + end + ": the fish took "
-                + line.RunMetres.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " m in "
-                + line.Runs.ToString(System.Globalization.CultureInfo.InvariantCulture) + (line.Runs == 1 ? " run" : " runs")
-                + ", eased off " + line.RunSeconds.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " s, held "
-                + line.HeldSeconds.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " s, line "
-                + LineLength(ff).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " m";
+                + line.RunMetres.ToString("0.0", CultureInfo.InvariantCulture) + " m in "
+                + line.Runs.ToString(CultureInfo.InvariantCulture) + (line.Runs == 1 ? " run" : " runs")
+                + ", eased off " + line.RunSeconds.ToString("0.0", CultureInfo.InvariantCulture) + " s, held "
+                + line.HeldSeconds.ToString("0.0", CultureInfo.InvariantCulture) + " s, line "
+                + LineLength(ff).ToString("0.0", CultureInfo.InvariantCulture) + " m";
             if (line.NotCounted > 0)
             {
-                text += ", " + line.NotCounted.ToString(System.Globalization.CultureInfo.InvariantCulture)
+                text += ", " + line.NotCounted.ToString(CultureInfo.InvariantCulture)
                     + " with the block button down but not taken as blocking by the game (last " + line.NotCountedWhy + ")";
             }
             if (line.OutOfStamina > 0)
             {
-                text += ", " + line.OutOfStamina.ToString(System.Globalization.CultureInfo.InvariantCulture)
+                text += ", " + line.OutOfStamina.ToString(CultureInfo.InvariantCulture)
                     + " with the block button down and stamina out";
             }
             Log.Info(text);
@@ -294,7 +293,7 @@ namespace Rodnarok
             {
                 return;
             }
-            Tell(ff, "the game broke it: the float got more than " + ff.m_breakDistance.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " m farther from the rod tip than the line is long, or more than " + ff.m_maxDistance.ToString("0", System.Globalization.CultureInfo.InvariantCulture) + " m away");
+            Tell(ff, "the game broke it: the float got more than " + ff.m_breakDistance.ToString("0", CultureInfo.InvariantCulture) + " m farther from the rod tip than the line is long, or more than " + ff.m_maxDistance.ToString("0", CultureInfo.InvariantCulture) + " m away");
         }
 
         private static void Tell(FishingFloat ff, string why)
@@ -305,20 +304,19 @@ namespace Rodnarok
             Transform tip = owner != null ? Utils.FindChild(owner.transform, "_RodTop", Utils.IterativeSearchType.DepthFirst) : null;
             Player player = owner as Player;
             bool seated = player != null && (player.IsAttached() || SeatedFishing.SitsOnTheGround(player));
-            Log.Info("The line broke, " + why + ": line " + LineLength(ff).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " m"
-                + (tip != null ? ", float " + Vector3.Distance(tip.position, ff.transform.position).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " m from the rod tip, the tip " + (tip.position.y - ZoneSystem.instance.m_waterLevel).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " m above the sea" : ", no rod tip found")
-                + (fish != null ? ", the fish " + Vector3.Distance(fish.transform.position, ff.transform.position).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " m from the float" + (fish.IsEscaping() ? ", struggling" : ", resting") : ", nothing hooked")
-                + ", strain " + StrainOf(ff).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)
+            Log.Info("The line broke, " + why + ": line " + LineLength(ff).ToString("0.0", CultureInfo.InvariantCulture) + " m"
+                + (tip != null ? ", float " + Vector3.Distance(tip.position, ff.transform.position).ToString("0.0", CultureInfo.InvariantCulture) + " m from the rod tip, the tip " + (tip.position.y - ZoneSystem.instance.m_waterLevel).ToString("0.0", CultureInfo.InvariantCulture) + " m above the sea" : ", no rod tip found")
+                + (fish != null ? ", the fish " + Vector3.Distance(fish.transform.position, ff.transform.position).ToString("0.0", CultureInfo.InvariantCulture) + " m from the float" + (fish.IsEscaping() ? ", struggling" : ", resting") : ", nothing hooked")
+                + ", strain " + StrainOf(ff).ToString("0.00", CultureInfo.InvariantCulture)
                 + (owner != null ? ", holding " + owner.IsBlocking().ToString() : "")
-                + (player != null ? ", stamina " + player.GetStamina().ToString("0", System.Globalization.CultureInfo.InvariantCulture) : "")
+                + (player != null ? ", stamina " + player.GetStamina().ToString("0", CultureInfo.InvariantCulture) : "")
                 + ", seated " + seated.ToString());
         }
 
         /// <summary>Ends the float's tally; a struggle means what it ended on.</summary>
         public static void Forget(FishingFloat ff)
         {
-            Line line;
-            if (ff == null || !Strains.TryGetValue(ff, out line))
+            if (ff == null || !Strains.TryGetValue(ff, out Line line))
             {
                 return;
             }

@@ -16,7 +16,7 @@ namespace Rodnarok
         /// <summary>
         /// Period shortens from 0.6 s at the edge of range to 0.3 s at full closeness.
         /// </summary>
-        public static float Seconds(float closeness) => At - 0.3f * Clamp01(closeness);
+        public static float Seconds(float closeness) => 0.6f - 0.3f * Clamp01(closeness);
         public static float Degrees(float closeness, float phase)
         {
             // Once any closeness exists, amplitude starts at a quarter of MaxDegrees, 3 degrees,
@@ -131,10 +131,10 @@ namespace Rodnarok
         /// gives none. A count roll under 0.5, or less than 0.5 s of room, gives one bump;
         /// otherwise two, at least 0.5 s apart. Lead 3 with both rolls at 0.5 gives 1.15 and 2.025.
         /// </summary>
-        public static System.Collections.Generic.IReadOnlyList<float> Times(bool on, float lead, double countRoll, double first, double second)
+        public static IReadOnlyList<float> Times(bool on, float lead, double countRoll, double first, double second)
         {
             float start = FirstAfter, end = lead - LastBefore;
-            if (!on || end < start) return System.Array.Empty<float>();
+            if (!on || end < start) return Array.Empty<float>();
             var room = end - start;
             if (countRoll < 0.5 || room < 0.5f)
                 return new[] { start + (float)Clamp01(first) * room };
@@ -153,7 +153,7 @@ namespace Rodnarok
         /// </summary>
         public static bool TapSwitches(bool hold, bool alt, string holds, bool takesItemsOff)
             => !hold && !alt && takesItemsOff && holds == Trophy;
-        public static System.Collections.Generic.IReadOnlyList<string> HoverLines(bool switchedOn, bool gamepad)
+        public static IReadOnlyList<string> HoverLines(bool switchedOn, bool gamepad)
         {
             // The gamepad form drops the coloured brackets around the key.
             string key = gamepad ? "<b>$KEY_Use</b> " : "[<color=yellow><b>$KEY_Use</b></color>] ";
@@ -178,12 +178,12 @@ namespace Rodnarok
                 new Spot(tileCentre.X - half, tileCentre.Y, tileCentre.Z - half),
             };
         }
-        public static float[] Calmed(float[] depth, Spot tileCentre, System.Collections.Generic.IEnumerable<Spot> stands, float reach, float keep)
+        public static float[] Calmed(float[] depth, Spot tileCentre, IEnumerable<Spot> stands, float reach, float keep)
         {
             // keep is clamped to 0..1, so calming can only lower a depth: 10 with keep 0.1 becomes
             // 1. Null stands calm nothing.
             var cut = Math.Max(0f, Math.Min(1f, keep));
-            var spots = (stands ?? System.Linq.Enumerable.Empty<Spot>()).ToList();
+            var spots = (stands ?? Enumerable.Empty<Spot>()).ToList();
             var corners = Corners(tileCentre);
             var result = (float[])depth.Clone();
             // Only the first four depths are paired with corners, in the order Corners returns
@@ -199,7 +199,7 @@ namespace Rodnarok
     internal static class CastHint
     {
         public const bool OnByDefault = false;
-        public static string Text(System.Collections.Generic.IReadOnlyList<string> here, System.Collections.Generic.IReadOnlyList<string> needBetterWater, string called)
+        public static string Text(IReadOnlyList<string> here, IReadOnlyList<string> needBetterWater, string called)
         {
             // A called fish replaces the list text; otherwise both lists must be non-null.
             if (!string.IsNullOrEmpty(called)) return "A " + called + " nearby is coming to the float.";
@@ -498,7 +498,7 @@ namespace Rodnarok
                     var turn = time * SearchTurn;
                     // Orbit radius swings between 1.125 and 1.5.
                     var reach = SearchRadius * (0.75f + 0.25f * (float)Math.Sin(time * 0.45f));
-                    var height = SearchHeight + SearchBob * (float)Math.Sin(time * FollowBright);
+                    var height = SearchHeight + SearchBob * (float)Math.Sin(time * 1.3f);
                     // The last 1.1 s of each 4 s cycle dips toward DipLow, reaching 0.4 at the
                     // middle of the dip.
                     var cycle = (time % DipEvery) - (DipEvery - DipLength);
@@ -507,7 +507,7 @@ namespace Rodnarok
                         var dip = (float)Math.Sin(Math.PI * cycle / DipLength);
                         height += (DipLow - height) * dip;
                     }
-                    return ((reach) * (float)Math.Cos(turn), height, reach * (float)Math.Sin(turn));
+                    return (reach * (float)Math.Cos(turn), height, reach * (float)Math.Sin(turn));
                 }
                 case WispTask.Focus:
                     return (0.05f * (float)Math.Sin(time * 9f), FocusHeight, 0.05f * (float)Math.Cos(time * 9f));
@@ -523,7 +523,7 @@ namespace Rodnarok
             {
                 case WispTask.Focus: return 3f;
                 case WispTask.Follow: return 2f;
-                case WispTask.Return: return SearchRadius;
+                case WispTask.Return: return 1.5f;
                 default: return 1f;
             }
         }
