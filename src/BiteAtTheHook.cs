@@ -101,7 +101,7 @@ namespace Rodnarok
         }
     }
 
-    // A line that is destroyed is forgot, however it went.
+    // A line that is destroyed is forgotten, however it went.
     [HarmonyPatch(typeof(FishingFloat), "OnDestroy")]
     internal static class LineForgets
     {
@@ -280,7 +280,7 @@ namespace Rodnarok
         /// <summary>
         /// Compared with both the float's bait and each bait setting's prefab name.
         /// </summary>
-        private const string PlainBait = "FishingBait";
+        private const string PlainBait = BaitTable.PlainBait;
 
         [UsedImplicitly]
         private static bool Prefix(Fish __instance, FishingFloat ff, ref bool __result)

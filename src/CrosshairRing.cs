@@ -22,16 +22,16 @@ namespace Rodnarok
         private static readonly AccessTools.FieldRef<FishingFloat, Fish> Nibbler =
             AccessTools.FieldRefAccess<FishingFloat, Fish>("m_nibbler");
 
-        private static UnityEngine.UI.Image _ring;
-        private static UnityEngine.UI.Outline _thickness;
+        private static Image _ring;
+        private static Outline _thickness;
 
         /// <summary>The pressure band, in the ring's silhouette.</summary>
-        private static UnityEngine.UI.Image _track;
-        private static UnityEngine.UI.Outline _trackThickness;
+        private static Image _track;
+        private static Outline _trackThickness;
 
         /// <summary>The band's floor, in the ring's silhouette.</summary>
-        private static UnityEngine.UI.Image _under;
-        private static UnityEngine.UI.Outline _underThickness;
+        private static Image _under;
+        private static Outline _underThickness;
 
         /// <summary>
         /// The bow reticle's position, taken once when the ring is built; every ring image is
@@ -40,11 +40,11 @@ namespace Rodnarok
         private static Vector2 _at;
 
         /// <summary>The ring, once built.</summary>
-        [ForTest] public static UnityEngine.UI.Image ImageForTest => _ring;
+        [ForTest] public static Image ImageForTest => _ring;
 
-        [ForTest] public static UnityEngine.UI.Image TrackForTest => _track;
+        [ForTest] public static Image TrackForTest => _track;
 
-        [ForTest] public static UnityEngine.UI.Image UnderForTest => _under;
+        [ForTest] public static Image UnderForTest => _under;
 
         /// <summary>The sideways shake the ring had this frame.</summary>
         [ForTest] public static float ShakeForTest { get; private set; }
@@ -64,7 +64,7 @@ namespace Rodnarok
 
             // This builds the ring, track and floor together, so _track and _under are set from
             // here on.
-            UnityEngine.UI.Image ring = RingOf(hud);
+            Image ring = RingOf(hud);
             RingDraw draw = RingDraw.For(RingFor(OwnFloat()));
             if (!draw.Shown || bowDrawPercentage > 0f)
             {
@@ -116,7 +116,7 @@ namespace Rodnarok
 
         /// <summary>One silhouette's share of the frame — the same as the ring's draw above.</summary>
         private static void Part(
-            UnityEngine.UI.Image image, UnityEngine.UI.Outline thickness,
+            Image image, Outline thickness,
             float alpha, float fill, bool clockwise,
             RingDraw draw, Vector3 scale, Vector2 at)
         {
@@ -144,14 +144,14 @@ namespace Rodnarok
             }
         }
 
-        private static UnityEngine.UI.Image RingOf(Hud hud)
+        private static Image RingOf(Hud hud)
         {
             if (_ring != null)
             {
                 return _ring;
             }
 
-            UnityEngine.UI.Image bow = hud.m_crosshairBow;
+            Image bow = hud.m_crosshairBow;
             // The position is captured from the bow before any clone exists.
             _at = ((RectTransform)bow.transform).anchoredPosition;
 
@@ -163,8 +163,8 @@ namespace Rodnarok
             return _ring;
         }
 
-        private static UnityEngine.UI.Image Make(
-            UnityEngine.UI.Image bow, string name, out UnityEngine.UI.Outline thickness)
+        private static Image Make(
+            Image bow, string name, out Outline thickness)
         {
             GameObject clone = UnityEngine.Object.Instantiate(
                 bow.gameObject, bow.transform.parent);
@@ -172,16 +172,16 @@ namespace Rodnarok
             // Clones start hidden until Draw shows them.
             clone.SetActive(false);
 
-            UnityEngine.UI.Image image = clone.GetComponent<UnityEngine.UI.Image>();
-            image.type = UnityEngine.UI.Image.Type.Filled;
-            image.fillMethod = UnityEngine.UI.Image.FillMethod.Radial360;
+            Image image = clone.GetComponent<Image>();
+            image.type = Image.Type.Filled;
+            image.fillMethod = Image.FillMethod.Radial360;
             // The fill starts at the top of the circle.
             image.fillOrigin = (int)Image.Origin360.Top;
             image.fillClockwise = true;
             image.fillAmount = 1f;
 
             // Our own component, so the bow's own reticle stays unshadowed.
-            thickness = clone.AddComponent<UnityEngine.UI.Outline>();
+            thickness = clone.AddComponent<Outline>();
             thickness.effectDistance = new Vector2(Thickness, Thickness);
             thickness.useGraphicAlpha = true;
             return image;

@@ -108,7 +108,7 @@ namespace Rodnarok
         {
             // A grip was handed over and still runs; the blocking animation is held over
             // it for as long as it takes to run out.
-            if (!Poses.TryGetValue(humanoid, out var since))
+            if (!Poses.TryGetValue(humanoid, out var pose))
             {
                 return;
             }
@@ -121,8 +121,8 @@ namespace Rodnarok
                 return;
             }
 
-            var elapsed = Time.time - since.Since;
-            if (since.Twitch ? Heave.TwitchOver(elapsed) : Heave.PoseOver(since.Raised, elapsed))
+            var elapsed = Time.time - pose.Since;
+            if (pose.Twitch ? Heave.TwitchOver(elapsed) : Heave.PoseOver(pose.Raised, elapsed))
             {
                 Poses.Remove(humanoid);
                 // When the pose runs out, the animator goes back to the real blocking state so it
@@ -131,11 +131,11 @@ namespace Rodnarok
                 return;
             }
 
-            var show = since.Twitch
-                ? Heave.TwitchRaised(since.Raised, elapsed)
-                : Heave.RodRaised(since.Raised, elapsed);
+            var show = pose.Twitch
+                ? Heave.TwitchRaised(pose.Raised, elapsed)
+                : Heave.RodRaised(pose.Raised, elapsed);
             animator.SetBool(RaisedHash, show);
-            if (since.Twitch)
+            if (pose.Twitch)
             {
                 TwitchFramesForTest++;
             }
@@ -194,14 +194,14 @@ namespace Rodnarok
                     }
 
                     player.UseStamina(cost);
-                    // 0.3 seconds of pull, the same span used to shorten the escape rest.
-                    Lifts[fish] = new Lift { Until = Time.time + 0.3f, Way = towards.normalized };
+                    // LiftSeconds of pull, the same span used to shorten the escape rest.
+                    Lifts[fish] = new Lift { Until = Time.time + Heave.LiftSeconds, Way = towards.normalized };
                     Poses[player] = (Time.time, InternalBlocking(player), false);
                     var fishView = fish.GetComponent<ZNetView>();
                     // Escape timing is written only where this client owns the fish.
                     if (fishView != null && fishView.IsValid() && fishView.IsOwner())
                     {
-                        NextEscape(fish) = Heave.ShortenRest(NextEscape(fish), Time.time + 0.3f);
+                        NextEscape(fish) = Heave.ShortenRest(NextEscape(fish), Time.time + Heave.LiftSeconds);
                     }
                     LiftedForTest++;
                 }
@@ -238,13 +238,13 @@ namespace Rodnarok
         // game stops you doing with it.
         public static float CostFor(Player player)
         {
-            var secondary = player != null ? player.GetCurrentWeapon() : null;
-            if (secondary == null)
+            var weapon = player != null ? player.GetCurrentWeapon() : null;
+            if (weapon == null)
             {
                 // No weapon, or a secondary attack with no stamina cost, makes the heave free.
                 return 0f;
             }
-            var stamina = secondary.m_shared.m_secondaryAttack.m_attackStamina;
+            var stamina = weapon.m_shared.m_secondaryAttack.m_attackStamina;
             if (stamina <= 0f)
             {
                 return 0f;
