@@ -193,7 +193,7 @@ namespace Rodnarok
             from = zdo.GetVec3(FledFromKey, Vector3.zero);
             // Network time is in 100 ns ticks, 1e7 per second. Example: 25,000,000 ticks since
             // fleeing gives 2.5 s.
-            return ScatterBurst.Fresh((float)((ZNet.instance.GetTime().Ticks - at) / 1e7));
+            return ScatterBurst.Fresh((float)((ZNet.instance.GetTime().Ticks - at) / (double)TimeSpan.TicksPerSecond));
         }
 
         [ForTest] public static void MarkGoingForTest(Fish fish, ZDOID to) => MarkGoing(fish, to);
@@ -259,13 +259,13 @@ namespace Rodnarok
         }
 
         private static readonly int FledFromKey =
-            StringExtensionMethods.GetStableHashCode("Rodnarok.fledFrom");
+            "Rodnarok.fledFrom".GetStableHashCode();
 
         private static readonly int FledAtKey =
-            StringExtensionMethods.GetStableHashCode("Rodnarok.fledAt");
+            "Rodnarok.fledAt".GetStableHashCode();
 
         private static readonly int ClaimKey =
-            StringExtensionMethods.GetStableHashCode("Rodnarok.claimed");
+            "Rodnarok.claimed".GetStableHashCode();
 
         public static bool Claimed(FishingFloat ff)
         {
@@ -311,7 +311,7 @@ namespace Rodnarok
             // The remembered speed is the base, so slowing again never compounds on a speed
             // already slowed.
             float normal = SlowedFrom.TryGetValue(fish, out float remembered) ? remembered : fish.m_speed;
-            float speed = BiteApproach.Speed(normal, fish.m_turnRate, 0.6f,
+            float speed = BiteApproach.Speed(normal, fish.m_turnRate, Bites.Reach,
                 Vector3.Distance(fish.transform.position, Bites.Hook(ff)));
             // Once no slowing is needed, the fish gets its own speed back.
             if (speed >= normal)
@@ -336,12 +336,12 @@ namespace Rodnarok
         /// The float a fish is going for: the float of its call, or the bait of its cast once it is the picked fish and its wait is up; either way only when that bait is still free and still in the water.
         public static FishingFloat FloatFor(Fish fish)
         {
-            if (CalledBy.TryGetValue(fish, out Cast caught))
+            if (CalledBy.TryGetValue(fish, out Cast called))
             {
                 // A called fish has no float once the bait is out of the water or already has a
                 // catch.
-                if (caught.Float == null || !caught.Float.IsInWater() || caught.Float.GetCatch() != null) return null;
-                return caught.Float;
+                if (called.Float == null || !called.Float.IsInWater() || called.Float.GetCatch() != null) return null;
+                return called.Float;
             }
             if (!CastOf.TryGetValue(fish, out Cast cast) || cast.Hooked || cast.Spooked || cast.Float == null)
                 return null;
@@ -810,9 +810,8 @@ namespace Rodnarok
             cast.Flinched = !heard;
             foreach (Fish fish in cast.Fish)
             {
-                // A heard player moves fish the full Near distance; a flinch at the float moves
-                // them 2.5 m.
-                if (fish != null) Sidestep(cast, fish, from, heard ? Near : 2.5f);
+                // A heard player makes fish dart 6 m off; a flinch at the float moves them 2.5 m.
+                if (fish != null) Sidestep(cast, fish, from, heard ? Wary.DartDistance : Wary.FlinchDistance);
             }
         }
 
@@ -879,7 +878,7 @@ namespace Rodnarok
                 Vector3 at = cast.Float.transform.position;
                 Player player = Player.m_localPlayer;
                 // Without a local player, a distance of 12 m is used.
-                float from = player != null ? Across(player.transform.position, at) : 12f;
+                float from = player != null ? Across(player.transform.position, at) : Wary.FarOut;
                 float depth = WaterDepth(at);
                 cast.Shyness = Wary.Shyness(from, depth);
                 if (Wary.GivesUp(cast.Shyness, GiveUpRollForTest ?? UnityEngine.Random.value, Rules.MostGivingUp))
