@@ -335,9 +335,9 @@ internal static class ArrivalSigns
         ++coming.Shown;
         // Worked delays: quiet 2 s, going 0.9 s, fizz 0.08 s at nearness 1 up to 0.33 s at
         // nearness 0, and a dome waits 1.5 times the path's own interval.
-        coming.NextAt = Time.time + (path.Quiet ? 2f
+        coming.NextAt = Time.time + (path.Quiet ? SignPath.QuietEvery
                                      : coming.Kind == ArrivalSignKind.Fizz ? 0.08f + (0.25f * (1f - nearness))
-                                     : path.Going ? 0.9f
+                                     : path.Going ? SignPath.GoingEvery
                                      : coming.Kind == ArrivalSignKind.Dome ? path.Every(nearness) * 1.5f
                                      : path.Every(nearness));
     }
@@ -531,7 +531,7 @@ internal static class ArrivalSigns
                 float pulse = (0.75f + (0.25f * Mathf.Sin(Time.time * 3f))) * showing;
                 Light lure = sign.GetComponentInChildren<Light>();
                 lure.transform.position = at + (Vector3.down * 0.6f);
-                lure.intensity = (0.6f + (1.4f * nearness)) * pulse * Mathf.Clamp(_contrast, 0.5f, 2f);
+                lure.intensity = (0.6f + (1.4f * nearness)) * pulse * Mathf.Clamp(_contrast, SignLight.MinContrast, SignLight.MaxContrast);
                 lure.range = (2f + (2f * nearness)) * _size;
 
                 SpriteRenderer halo = sign.transform.Find("Halo").GetComponent<SpriteRenderer>();
@@ -582,7 +582,7 @@ internal static class ArrivalSigns
     private static void Hump(Coming coming, GameObject sign, Vector3 at, Vector3 heading, float strength, float moving)
     {
         // Surge gains one unit every 0.9 seconds that the hump is drawn.
-        coming.Surge += Time.deltaTime / 0.9f;
+        coming.Surge += Time.deltaTime / TrollHump.SurgeSeconds;
         Camera camera = Utils.GetMainCamera();
         // The hump is laid out across the view. side says which way the fish heads on screen, so
         // the arch can lean that way.
@@ -678,17 +678,17 @@ internal static class ArrivalSigns
     private static void SetWake(Transform wake, Coming coming, float lift, float side, float alpha, bool dark = false)
     {
         LineRenderer line = wake.GetComponent<LineRenderer>();
-        IReadOnlyList<(Spot, float)> trail = coming.Path.Trail;
+        IReadOnlyList<(Spot At, float Age)> trail = coming.Path.Trail;
         // The wake is capped at the Wake array's length however long the trail gets.
         int count = Math.Min(trail.Count, coming.Wake.Length);
 
         for (int i = 0; i < count; ++i)
         {
-            Spot point = trail[i].Item1;
+            Spot point = trail[i].At;
             // The direction at each point runs from its neighbour behind to its neighbour ahead.
             // At either end the point itself stands in for the missing neighbour.
-            Spot behind = trail[Math.Max(0, i - 1)].Item1;
-            Spot ahead = trail[Math.Min(count - 1, i + 1)].Item1;
+            Spot behind = trail[Math.Max(0, i - 1)].At;
+            Spot ahead = trail[Math.Min(count - 1, i + 1)].At;
             float dx = behind.X - ahead.X;
             float dz = behind.Z - ahead.Z;
             float length = Mathf.Sqrt((dx * dx) + (dz * dz));
@@ -705,7 +705,7 @@ internal static class ArrivalSigns
             // The offset is perpendicular to the trail. side is -1 or 1 for the two banks and 0
             // for a centred wake, and the dark trough lines sit 0.09 further out than the light
             // ones.
-            float offset = side * ((SignPath.WakeSide(trail[i].Item2) * _size) + (dark ? 0.09f : 0f));
+            float offset = side * ((SignPath.WakeSide(trail[i].Age) * _size) + (dark ? 0.09f : 0f));
             coming.Wake[i] = new Vector3(point.X - (dz / length * offset), coming.WakeY[i] + lift,
                                          point.Z + (dx / length * offset));
         }
@@ -1363,7 +1363,7 @@ internal static class ArrivalSigns
     // between, or flat when the wake is too far from the camera to follow the waves.
     private static void WakeHeights(Coming coming, float surface)
     {
-        IReadOnlyList<(Spot, float)> trail = coming.Path.Trail;
+        IReadOnlyList<(Spot At, float Age)> trail = coming.Path.Trail;
         int count = Math.Min(trail.Count, coming.WakeY.Length);
 
         if (count == 0)
@@ -1373,7 +1373,7 @@ internal static class ArrivalSigns
 
         // Only the head of the wake is tested for nearness. When it is far, the whole wake is laid
         // flat at the surface under the path, even if its tail is closer to the camera.
-        if (!Near(new Vector3(trail[0].Item1.X, surface, trail[0].Item1.Z)))
+        if (!Near(new Vector3(trail[0].At.X, surface, trail[0].At.Z)))
         {
             for (int i = 0; i < count; ++i)
             {
@@ -1429,7 +1429,7 @@ internal static class ArrivalSigns
     /// </summary>
     private static void Sample(Coming coming, int point, int slot, float surface)
     {
-        Spot at = coming.Path.Trail[point].Item1;
+        Spot at = coming.Path.Trail[point].At;
         coming.WakeIndex[slot] = point;
         coming.WakeSamples[slot] = SurfaceOn(coming.Water, new Vector3(at.X, surface, at.Z));
     }

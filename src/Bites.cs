@@ -289,7 +289,7 @@ namespace Rodnarok
         }
 
         /// <summary>The game's own hooked stamina drain pair, read once off the rod float prefab.</summary>
-        private static (float, float)? _gameHookedDrain;
+        private static (float PerSecond, float PerSecondMaxSkill)? _gameHookedDrain;
 
         public static void ScaleHookedDrain(FishingFloat ff)
         {
@@ -312,8 +312,8 @@ namespace Rodnarok
             }
 
             FishingRules rules = PlayRules.Now;
-            ff.m_hookedStaminaPerSec = Fight.HookedStaminaPerSecond(rules, _gameHookedDrain.Value.Item1);
-            ff.m_hookedStaminaPerSecMaxSkill = Fight.HookedStaminaPerSecond(rules, _gameHookedDrain.Value.Item2);
+            ff.m_hookedStaminaPerSec = Fight.HookedStaminaPerSecond(rules, _gameHookedDrain.Value.PerSecond);
+            ff.m_hookedStaminaPerSecMaxSkill = Fight.HookedStaminaPerSecond(rules, _gameHookedDrain.Value.PerSecondMaxSkill);
         }
 
         /// <summary>
