@@ -740,7 +740,7 @@ namespace Rodnarok
         private static string Pick(IReadOnlyList<string> all, double roll, Func<string, bool> fits)
         {
             // Returns null when no fish fits.
-            var ok = fits != null ? all.Where(fits).ToList() : (IReadOnlyList<string>) all;
+            var ok = fits != null ? all.Where(fits).ToList() : all;
             if (ok.Count == 0)
             {
                 return null;

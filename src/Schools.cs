@@ -126,7 +126,7 @@ namespace Rodnarok
             return ff != null && Casts.TryGetValue(ff, out Cast cast) && cast.Fish.Count > 0 ? cast.SwimSeconds : -1f;
         }
 
-        /// Set by the specification instead of being rolled, so that which fish takes the bait is its own to check.
+        /// Set by a test instead of being rolled, so that which fish takes the bait is its own to check.
         [ForTest] public static float? RollForTest { get; set; }
         /// Likewise the roll for whether a shy school gives up.
         [ForTest] public static float? GiveUpRollForTest { get; set; }
@@ -139,7 +139,7 @@ namespace Rodnarok
                 : (null, 0f);
         }
 
-        /// Which fish a given cast called, for the specification to check the book does the asking.
+        /// Which fish a given cast called, for a test to check the book does the asking.
         [ForTest] public static Fish CalledFishForTest(FishingFloat ff)
         {
             return ff != null && Casts.TryGetValue(ff, out Cast cast) ? cast.Called : null;
