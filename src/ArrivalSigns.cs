@@ -1250,48 +1250,39 @@ internal static class ArrivalSigns
     {
         if (Floats.TryGetValue(id, out Coming coming))
         {
-            if (coming.Lasting != null)
-            {
-                // The fin's own copy of its material does not go with the object.
-                if (coming.Kind == ArrivalSignKind.Fin)
-                {
-                    Object.Destroy(coming.Lasting.transform.Find("Fin").GetComponent<MeshRenderer>().material);
-                }
-
-                Object.Destroy(coming.Lasting);
-            }
-
-            if (coming.HumpMesh != null)
-            {
-                Object.Destroy(coming.HumpMesh);
-            }
-
-            Upright(coming);
+            Clear(coming);
         }
 
         Floats.Remove(id);
+    }
+
+    // A float's lasting sign, its hump mesh and its tilt go with it.
+    private static void Clear(Coming coming)
+    {
+        if (coming.Lasting != null)
+        {
+            // The fin's own copy of its material does not go with the object.
+            if (coming.Kind == ArrivalSignKind.Fin)
+            {
+                Object.Destroy(coming.Lasting.transform.Find("Fin").GetComponent<MeshRenderer>().material);
+            }
+
+            Object.Destroy(coming.Lasting);
+        }
+
+        if (coming.HumpMesh != null)
+        {
+            Object.Destroy(coming.HumpMesh);
+        }
+
+        Upright(coming);
     }
 
     public static void Forget()
     {
         foreach (Coming coming in Floats.Values)
         {
-            if (coming.Lasting != null)
-            {
-                if (coming.Kind == ArrivalSignKind.Fin)
-                {
-                    Object.Destroy(coming.Lasting.transform.Find("Fin").GetComponent<MeshRenderer>().material);
-                }
-
-                Object.Destroy(coming.Lasting);
-            }
-
-            if (coming.HumpMesh != null)
-            {
-                Object.Destroy(coming.HumpMesh);
-            }
-
-            Upright(coming);
+            Clear(coming);
         }
 
         Floats.Clear();
